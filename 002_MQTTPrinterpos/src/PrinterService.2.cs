@@ -1,0 +1,772 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing.Printing;
+using System.Drawing;
+using System.Threading.Tasks;
+using ESCPOS_NET;
+using ESCPOS_NET.Emitters;
+using ESCPOS_NET.Utilities;
+using ESC_POS_USB_NET.Printer;
+using ESC_POS_USB_NET.Enums;
+using System.Linq;
+
+namespace MQTT.Printerpos
+{
+    public partial class PrinterService
+    {
+
+        /// <summary>
+        /// Prints one bill for the printer named in settings["printerType"] (SERIAL, NETWORK or
+        /// USB, any case). Returns "Success" once the chosen branch has sent its output, or the
+        /// exception message if any step throws. An unknown printer type sends nothing and still
+        /// returns "Success".
+        /// </summary>
+        public string printInvoice(POS values)
+        {
+            string result = "";
+            // Declared dynamic because checkTypePrinter can return different printer objects.
+            // SERIAL and NETWORK call Write/Dispose on it, while USB calls Append, Image and
+            // PrintDocument. A member the returned object lacks fails only at run time and ends up
+            // in the catch below.
+            dynamic CreateBill = "";
+            try
+            {
+                // This checks the column label "itemName", not any line item's name. An empty
+                // label skips printing and returns an empty string, which is neither "Success" nor
+                // an error message.
+                if (String.IsNullOrEmpty(values.labels["itemName"]))
+                {
+                    Logger.LogInformation("Invalid Item Name");
+                    return result;
+                }
+    
+                // The printer object must exist before any branch writes to it. If it cannot be
+                // created, the exception goes to the catch, which then disposes whatever
+                // CreateBill holds.
+                CreateBill = checkTypePrinter(CreateBill,values);
+                if (values.settings["printerType"].ToUpper() == "SERIAL")
+                {
+                    
+                    string imagePath = values.settings["printLogoFile"];
+                                        
+                    var e = new EPSON();
+    
+                    // Flags are compared with the exact string "true", so "True" or "1" leaves the
+                    // feature off. The same holds for qrcode and barcode below.
+                    if(values.flags["logo"] == "true")
+                    {
+                        // DoubleWidth is set after the logo so that only the hotel name line that
+                        // follows prints wide. SetStyles(None) then resets it.
+                        CreateBill.Write(ByteSplicer.Combine(e.CenterAlign(),
+                                e.PrintImage(getLogoImage(imagePath), true, true, 150, 1),
+                                e.SetStyles(PrintStyle.DoubleWidth)
+                            ));
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["hotelName"]), e.SetStyles(PrintStyle.None)));
+                    }
+                    else{
+                        CreateBill.Write(ByteSplicer.Combine(e.CenterAlign(),e.SetStyles(PrintStyle.DoubleWidth)));
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["hotelName"]), e.SetStyles(PrintStyle.None)));
+                    }
+                    // Optional header fields are skipped only when equal to "". A null value would
+                    // print an empty line here. A missing key throws and aborts the whole bill.
+                    if (values.header["storeId"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["storeId"]))); }
+                    CreateBill.Write(ByteSplicer.Combine(
+                            e.PrintLine(values.header["address"]),
+                            e.PrintLine(values.header["city"]),
+                            e.PrintLine(values.header["phone"]),
+                            e.SetStyles(PrintStyle.None),e.PrintLine(""),e.PrintLine(values.labels["heading"])
+                    ));
+                    // Centring stays on for the shop header and heading and is switched to left
+                    // only here, before the bill details.
+                    CreateBill.Write(ByteSplicer.Combine(
+                            e.PrintLine(""),
+                            e.LeftAlign()
+                    ));
+    
+                    if (values.header["licenceNo"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["licenceNo"]))); }
+                    if (values.header["taxNo"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["taxNo"]))); }
+    
+                    // FontB is smaller, so the 56-dash rule is meant to span the paper width in
+                    // that font. Bold for the column labels must come after the rule and the style
+                    // reset.
+                    CreateBill.Write(ByteSplicer.Combine(
+                    e.SetStyles(PrintStyle.FontB),
+                    e.PrintLine("--------------------------------------------------------"),
+                    e.SetStyles(PrintStyle.None),
+                    e.LeftAlign(),
+                    e.PrintLine(values.labels["refNumber"]),
+                    e.PrintLine(EdgeAlignOrder((values.header["billNo"]), " " + values.header["dateOfBill"])),
+                    e.SetStyles(PrintStyle.FontB),
+                    e.PrintLine("--------------------------------------------------------"),
+                    e.SetStyles(PrintStyle.Bold),
+                    e.PrintLine(EdgeAlignOrder((values.labels["slno"] + " " + values.labels["itemName"]), values.labels["amount"] + " " + values.labels["qty"] + " " + values.labels["rate"])),
+                    e.SetStyles(PrintStyle.FontB),
+                    e.PrintLine("--------------------------------------------------------")
+                    ));
+    
+    
+                   
+                    // Serial layout uses EdgeAlignItems with the raw values, so long names are not
+                    // truncated here as they are in the NETWORK and USB branches.
+                    for (var i = 0; i < values.lineItems.Length; i++)
+                    {
+                        
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(EdgeAlignItems((i + 1).ToString() + " " + values.lineItems[i]["itemName"], values.lineItems[i]["itemAmount"] + "   " + values.lineItems[i]["quantity"] + "   " + values.lineItems[i]["rate"]))));
+    
+                        if (values.lineItems[i]["isaddons"].ToString() == "true")
+                        {
+                            // Addons are stored as "name,price,rate" entries joined by ';'. For
+                            // example "Cheese,2,1;Olives,1,2;" gives two addons, and the empty
+                            // entry after the last ';' stops the loop through the break. An entry
+                            // with fewer than three comma-separated parts throws
+                            // IndexOutOfRangeException.
+                            var resultString = values.lineItems[i]["addons"].Split(new[] { ';' });
+                            
+                            foreach(string addon in resultString){
+                                string addonsubname = addon.Split(new[] { ','})[0];
+                                // An empty name ends the loop instead of skipping just that entry,
+                                // so any addons after it are never printed.
+                                if(addonsubname == ""){break;}
+                                string addonprice = addon.Split(new[] { ','})[1];
+                                string addonrate = addon.Split(new[] { ','})[2];
+                                CreateBill.Write(ByteSplicer.Combine(e.PrintLine("    " + addonsubname + "-" + addonprice + " x " + addonrate)));
+                            }
+                            
+                        }
+                        if (values.lineItems[i]["itemNote"] != "")
+                        {
+                            CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.lineItems[i]["itemNote"])));
+                        }
+                        
+                    }
+    
+                    // RightAlign is sent after the closing rule so that only the payment summary
+                    // lines are right-aligned.
+                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("--------------------------------------------------------"),e.RightAlign()));
+    
+                    for (var i = 0; i < values.paymentSummary.Length; i++)
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.paymentSummary[i]["key"] + ":         " + values.paymentSummary[i]["value"])));
+                    }
+                    // The star rule separates payment from bill summary. LeftAlign restores
+                    // alignment for the summary lines.
+                    CreateBill.Write(ByteSplicer.Combine(
+                    e.SetStyles(PrintStyle.FontB),
+                    e.PrintLine("********************************************************"),
+                    e.LeftAlign()
+                    ));
+                    for (var i = 0; i < values.billSummary.Length; i++)
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.billSummary[i]["key"] + " : " + values.billSummary[i]["value"])));
+                    }
+                    if (values.header["orderNote"] != "") { CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["orderNote"])));}
+    
+                    CreateBill.Write(ByteSplicer.Combine(e.CenterAlign()));
+    
+                    // A QR code is printed only when the flag is "true" and a website is present,
+                    // so an empty payload is never encoded.
+                    if (values.flags["qrcode"] == "true" && values.header["website"] != "")
+                    {   
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintQRCode(values.header["website"],TwoDimensionCodeType.QRCODE_MODEL2,Size2DCode.NORMAL,CorrectionLevel2DCode.PERCENT_7)));
+                    }
+                    // Underline stays on for the website line and is cleared only by
+                    // SetStyles(None) in the thank-you or terms blocks. If both are empty, the
+                    // barcode and feed lines are sent with underline still set.
+                    CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.Underline)));
+    
+                    if (values.header["website"] != "")
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["website"])));
+                    }
+                    if (values.settings["thankYouNote"] != "")
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(values.settings["thankYouNote"]),e.PrintLine("")));
+                    }
+                    if (values.settings["termsCondition"] != "")
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(values.settings["termsCondition"]), e.PrintLine("")));
+                    }
+                    if (values.flags["barcode"] == "true" && values.header["barcode"] != "")
+                    {
+                        
+                        // This branch encodes the barcode as ITF while NETWORK uses CODE39. ITF
+                        // accepts only an even number of digits, so other values may be refused or
+                        // misprinted by the printer.
+                        CreateBill.Write(ByteSplicer.Combine(e.SetBarcodeHeightInDots(300), e.SetBarWidth(BarWidth.Default), e.SetBarLabelPosition(BarLabelPrintPosition.Below),
+                                e.PrintBarcode(BarcodeType.ITF, values.header["barcode"], BarcodeCode.CODE_B)));
+                    }
+                    // The four blank lines feed the last printed content past the cutter before
+                    // FullCut.
+                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.FullCut()));
+                    // Waits settings["printTaskSec"] milliseconds before disposing, which gives
+                    // queued output time to reach the printer. The value must parse as an int, or
+                    // Convert throws and the bill goes to the catch. Despite the name it is passed
+                    // to Task.Delay as milliseconds.
+                    Task.Delay(Convert.ToInt32(values.settings["printTaskSec"])).Wait();
+                    CreateBill.Dispose();
+    
+                }
+    
+                // A separate if rather than else-if. Only one type can match, because each
+                // compares the same upper-cased setting.
+                if (values.settings["printerType"].ToUpper() == "NETWORK")
+                {
+                    
+                    string imagePath = values.settings["printLogoFile"];
+                                        
+                    var e = new EPSON();
+    
+                    if(values.flags["logo"] == "true")
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.CenterAlign(),
+                                e.PrintImage(getLogoImage(imagePath), true, true, 150, 1),
+                                e.SetStyles(PrintStyle.DoubleWidth)
+                            ));
+                    }
+                    
+                    // Centre and double width are set again whether or not the logo block ran, so
+                    // the hotel name prints the same either way.
+                    CreateBill.Write(ByteSplicer.Combine(e.CenterAlign(),
+                            e.SetStyles(PrintStyle.DoubleWidth)
+                        ));
+                    CreateBill.Write(ByteSplicer.Combine(
+                            e.PrintLine(values.header["hotelName"]), e.SetStyles(PrintStyle.None)
+                    ));
+    
+                    if (values.header["storeId"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["storeId"]))); }
+                    CreateBill.Write(ByteSplicer.Combine(
+                            e.PrintLine(values.header["address"]),
+                            e.PrintLine(values.header["city"]),
+                            e.PrintLine(values.header["phone"])
+                    ));
+                    CreateBill.Write(ByteSplicer.Combine(
+                            e.PrintLine("")
+                    ));
+                    if (values.header["licenceNo"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["licenceNo"]))); }
+                    if (values.header["taxNo"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["taxNo"]))); }
+    
+                    // Here refNumber comes from the header, while SERIAL prints
+                    // labels["refNumber"].
+                    if (values.header["refNumber"] != "") { CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.SetStyles(PrintStyle.Bold),e.PrintLine(values.header["refNumber"])));}
+                    CreateBill.Write(ByteSplicer.Combine(
+                            e.PrintLine(""),
+                            e.SetStyles(PrintStyle.Bold),
+                            e.PrintLine(values.labels["heading"])
+                    ));
+                    // The bill number prints bold and double width, then all styles are reset so
+                    // later lines are not enlarged.
+                    if (values.header["billNo"] != "")
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),
+                            e.LeftAlign(),
+                            e.SetStyles(PrintStyle.Bold | PrintStyle.DoubleWidth),
+                            e.PrintLine(values.header["billNo"]),
+                            e.SetStyles(PrintStyle.None)
+                        ));
+                    }
+                    
+                    if (values.header["customerName"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.LeftAlign(),e.SetStyles(PrintStyle.Bold),
+                        e.PrintLine("Customer: "+values.header["customerName"]))); }
+                    if (values.header["customerPhone"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.LeftAlign(),e.SetStyles(PrintStyle.Bold),
+                        e.PrintLine("Phone: "+values.header["customerPhone"]))); }
+    
+                    if (values.header["dateOfReceipt"] != "")
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.LeftAlign(), e.SetStyles(PrintStyle.Bold),
+                            e.PrintLine("Date of Receipt: "+values.header["dateOfReceipt"])));
+                    }
+                    if (values.header["dateOfDelivery"] != "")
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.LeftAlign(), e.SetStyles(PrintStyle.Bold),
+                            e.PrintLine("Date of Delivery: "+values.header["dateOfDelivery"])));
+                    }
+                    // The Arabic column heading is drawn as an image because the text commands
+                    // here carry no Arabic shaping. The spacing inside the string positions each
+                    // Arabic heading under its English column.
+                    string columnHeading = "المجموع      السعر   العدد                                   الصنف   رقم";
+                    Bitmap textImage = ConvertArabicTextToImage(columnHeading, "Arial", 20, Color.White, Color.Black, 4000, 200);
+                    CreateBill.Write(ByteSplicer.Combine(
+                    e.SetStyles(PrintStyle.FontB),
+                    e.PrintLine("----------------------------------------------------------------"),
+                    e.SetStyles(PrintStyle.Bold),
+                    e.PrintLine("SL  Item                      Qty  Price   Total"),
+                    e.PrintImage(ImageToByte2(textImage),true,true,600,10),
+                    e.SetStyles(PrintStyle.FontB),
+                    e.PrintLine("----------------------------------------------------------------")
+                    ));
+                    // This is a sum of parsed quantities, not a count of lines. For example
+                    // quantities "2" and "1.5" print "Total items: 3.5".
+                    float totalQuantity = 0;
+                    
+                    for (var i = 0; i < values.lineItems.Length; i++)
+                    {
+                        // Names are cut to 35 characters at the end and the numbers padded at the
+                        // beginning (5, 7 and 7) so that the right-hand columns line up under the
+                        // heading.
+                        string itemName = processStringLen(values.lineItems[i]["itemName"],35,"end");
+                        string quantity = processStringLen(values.lineItems[i]["quantity"],5,"begin");
+                        string itemAmount = processStringLen(values.lineItems[i]["itemAmount"],7,"begin");
+                        string rate = processStringLen(values.lineItems[i]["rate"],7,"begin");
+                        // float.Parse uses the current culture, so a quantity such as "1.5" can
+                        // fail or misread on a machine with comma decimals. A non-numeric quantity
+                        // throws and aborts the bill.
+                        totalQuantity = totalQuantity + float.Parse(values.lineItems[i]["quantity"]);
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(EdgeAlignItemsPrint((i + 1).ToString() + " " + itemName , quantity + "   " + itemAmount + "   " + rate))));
+                        // secItemName is the second-language name and is printed as an image under
+                        // the item line.
+                        if(values.lineItems[i]["secItemName"] != "")
+                        {
+                            Bitmap subNameImage = ConvertArabicTextToImage(values.lineItems[i]["secItemName"], "Arial", 20, Color.White, Color.Black, 4000, 180);
+                            CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(subNameImage),true,true,600,10)));
+                        }
+                        if (values.lineItems[i]["isaddons"].ToString() == "true")
+                        {
+                            var resultString = values.lineItems[i]["addons"].Split(new[] { ';' });
+                            
+                            foreach(string addon in resultString){
+                                string addonsubname = addon.Split(new[] { ','})[0];
+                                if(addonsubname == ""){break;}
+                                string addonprice = addon.Split(new[] { ','})[1];
+                                string addonrate = addon.Split(new[] { ','})[2];
+                                // Only the addon name is printed in this branch. The price and
+                                // rate are still indexed, so an entry missing them still throws.
+                                CreateBill.Write(ByteSplicer.Combine(e.PrintLine(" " + addonsubname )));
+                            }
+                            
+                        }
+                        if (values.lineItems[i]["itemNote"] != "")
+                        {
+                            CreateBill.Write(ByteSplicer.Combine(e.PrintLine("  "+values.lineItems[i]["itemNote"])));
+                        }
+                       
+                    }
+                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("----------------------------------------------------------------"),e.LeftAlign()
+                    ,e.SetStyles(PrintStyle.None),
+                    e.PrintLine("Total items:                    "+totalQuantity.ToString())
+                    ));
+    
+                    // This rule is 48 dashes in the current font, while the 64-dash rules are in
+                    // FontB. Both are meant to span the paper width.
+                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("------------------------------------------------"),
+                    e.RightAlign(),
+                    e.SetStyles(PrintStyle.None)
+                    ));
+    
+                    for (var i = 0; i < values.paymentSummary.Length; i++)
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.paymentSummary[i]["key"] + ":         " + values.paymentSummary[i]["value"])));
+                    }
+                    CreateBill.Write(ByteSplicer.Combine(
+                    e.SetStyles(PrintStyle.FontB),
+                    e.PrintLine("****************************************************************"),
+                    e.LeftAlign(),
+                    e.SetStyles(PrintStyle.None)
+                    ));
+                    for (var i = 0; i < values.billSummary.Length; i++)
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.billSummary[i]["key"] + " : " + values.billSummary[i]["value"])));
+                    }
+                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("")));
+                    if (values.header["orderNote"] != "") { CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["orderNote"])));}
+    
+                    CreateBill.Write(ByteSplicer.Combine(e.CenterAlign()));
+    
+                    if (values.flags["qrcode"] == "true" && values.header["website"] != "")
+                    {   
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintQRCode(values.header["website"],TwoDimensionCodeType.QRCODE_MODEL2,Size2DCode.NORMAL,CorrectionLevel2DCode.PERCENT_7),
+                        e.PrintLine(""),e.PrintLine(values.header["website"])));
+                    }
+                    
+                    
+                    // Underline is set here and cleared only if a thank-you note or terms text
+                    // follows. Otherwise it stays active for the later lines.
+                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.SetStyles(PrintStyle.Underline)));
+                    if (values.settings["thankYouNote"] != "")
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(values.settings["thankYouNote"]),e.PrintLine("")));
+                    }
+                    if (values.flags["barcode"] == "true" && values.header["barcode"] != "")
+                    {
+                        
+                        // CODE39 is used here, unlike the ITF symbology in SERIAL.
+                        CreateBill.Write(ByteSplicer.Combine(e.SetBarcodeHeightInDots(300), e.SetBarWidth(BarWidth.Default), e.SetBarLabelPosition(BarLabelPrintPosition.Below),
+                                e.PrintBarcode(BarcodeType.CODE39, values.header["barcode"], BarcodeCode.CODE_B)));
+                    }
+                    if (values.settings["termsCondition"] != "")
+                    {
+                        CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(""),e.PrintLine(values.settings["termsCondition"]), e.PrintLine("")));
+                    }
+                    
+                    
+                    int termesConditionsEnArrayLen = values.termesConditionsEn.Length;
+                    int termesConditionsArArrayLen = values.termesConditionsAr.Length;
+                    // The "Terms and Conditions" title prints only when both English and Arabic
+                    // lists are non-empty. If only one exists, its items print without the title.
+                    if(termesConditionsEnArrayLen > 0 && termesConditionsArArrayLen > 0){
+                        CreateBill.Write(ByteSplicer.Combine(e.CenterAlign(),e.SetStyles(PrintStyle.DoubleWidth)));
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine("Terms and Conditions")));
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine("")));
+                        CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None)));
+                    }
+                    
+                    for (int termesConditionsEnIndex = 0; termesConditionsEnIndex < termesConditionsEnArrayLen; termesConditionsEnIndex++)
+                    {
+                        string termesConditionsEnTitle = values.termesConditionsEn[termesConditionsEnIndex]["title"];
+                        string termesConditionsEnValues = values.termesConditionsEn[termesConditionsEnIndex]["values"];
+                        // '#' separates paragraphs within one terms entry, and each paragraph is
+                        // wrapped on its own.
+                        string[] termesConditionsEnValueArray = termesConditionsEnValues.Split(new[] { '#'});
+                        Bitmap termesConditionsEnHeadingImage = ConvertArabicTextToImage(termesConditionsEnTitle, "Arial", 20, Color.White, Color.Black, 4000, 200);
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsEnHeadingImage),true,true,600,10)));
+                        // The English text is wrapped every 58 characters, with no regard for word
+                        // boundaries. For example a 130-character paragraph becomes lines of 58,
+                        // 58 and 14 characters, and words can be split between lines.
+                        int chunkSize = 58;
+                        foreach(string iString in termesConditionsEnValueArray)
+                        {   
+                            // Grouping by index / chunkSize slices the string into consecutive
+                            // fixed-length pieces. An empty paragraph yields no lines and prints
+                            // nothing.
+                            IEnumerable<string> lines = iString.Select((c, index) => new { c, index })
+                                .GroupBy(x => x.index / chunkSize)
+                                .Select(group => group.Select(elem => elem.c))
+                                .Select(chars => new string(chars.ToArray()));
+                            foreach(string line in lines)
+                            {
+                                // Even the English terms are rendered as images, using the same
+                                // routine as the Arabic text.
+                                Bitmap termesConditionsEnImage = ConvertArabicTextToImage(line, "Arial", 15, Color.White, Color.Black, 4000, 200);
+        
+                                CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsEnImage),true,true,600,10)));
+                            }
+                        }
+                    }
+    
+                    for (int termesConditionsArIndex = 0; termesConditionsArIndex < termesConditionsArArrayLen; termesConditionsArIndex++)
+                    {
+                        string termesConditionsArTitle = values.termesConditionsAr[termesConditionsArIndex]["title"];
+                        string termesConditionsArValues = values.termesConditionsAr[termesConditionsArIndex]["values"];
+                        string[] termesConditionsArValueArray = termesConditionsArValues.Split(new[] { '#'});
+                        Bitmap termesConditionsArHeadingImage = ConvertArabicTextToImage(termesConditionsArTitle, "Arial", 20, Color.White, Color.Black, 4000, 200);
+                        CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsArHeadingImage),true,true,600,10)));
+                        // The Arabic text wraps at 72 characters, wider than the English 58,
+                        // because of its narrower glyph width in the image.
+                        int chunkSize = 72;
+                        foreach(string iString in termesConditionsArValueArray)
+                        {   
+                            IEnumerable<string> lines = iString.Select((c, index) => new { c, index })
+                                .GroupBy(x => x.index / chunkSize)
+                                .Select(group => group.Select(elem => elem.c))
+                                .Select(chars => new string(chars.ToArray()));
+                            foreach(string line in lines)
+                            {
+                                Bitmap termesConditionsArImage = ConvertArabicTextToImage(line, "Arial", 15, Color.White, Color.Black, 4000, 200);
+        
+                                CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsArImage),true,true,600,10)));
+                            }
+                        }
+                    }
+    
+                    DateTime curDate = DateTime.Now;
+                    // "f" gives the long date and short time in the current culture, so the
+                    // wording depends on the machine's regional settings.
+                    CreateBill.Write((ByteSplicer.Combine(e.CenterAlign(),e.PrintLine(" "),e.PrintLine("Printed on : "+curDate.ToString("f")))));
+                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("")));
+                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("")));
+                    // The long blank feed before the cut moves the timestamp clear of the cutter.
+                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.FullCut()));
+                    Task.Delay(Convert.ToInt32(values.settings["printTaskSec"])).Wait();
+                    CreateBill.Dispose();
+    
+                }
+                if (values.settings["printerType"].ToUpper() == "USB")
+                {
+
+                    // Here printLogoFile holds image data, possibly a data URI. Only the text
+                    // after the last ',' is decoded as base64. The SERIAL and NETWORK branches
+                    // treat the same setting as a path.
+                    if(values.settings["printLogoFile"] != "")
+                    {
+                        string base64Value =values.settings["printLogoFile"];
+                        base64Value = base64Value.Substring(base64Value.LastIndexOf(',') + 1);
+                        Bitmap bitmap = Base64StringToBitmap(base64Value);
+                        // The logo is resized to a fixed 3000x900 regardless of its aspect ratio,
+                        // so other proportions are stretched.
+                        CreateBill.Image(new Bitmap(bitmap, new System.Drawing.Size(3000, 900)));
+                        CreateBill.Append("\n");
+                    }
+                    CreateBill.AlignCenter();
+                    CreateBill.DoubleWidth3();
+                    CreateBill.Append(values.header["hotelName"]);
+                    CreateBill.NormalWidth();
+                    // USB prints header fields unconditionally. Empty values are still appended,
+                    // unlike the other branches.
+                    CreateBill.Append(values.header["storeId"]);
+                    CreateBill.Append(values.header["address"]);
+                    CreateBill.Append(values.header["city"]);
+                    CreateBill.Append(values.header["licenceNo"]);
+                    CreateBill.Append(values.header["taxNo"]);
+                    CreateBill.Append(values.header["phone"]);
+                    CreateBill.NewLines(2);
+    
+                    CreateBill.BoldMode(values.labels["heading"]);
+                    CreateBill.NewLines(2);
+                    if(values.header["refNumber"] != "")
+                    {
+                        CreateBill.Append(values.header["refNumber"]);
+                        CreateBill.NewLines(2);
+                    }
+                    
+                    CreateBill.AlignLeft();
+                    if(values.header["billNo"] != "")
+                    {
+                        // Arabic field captions print as images above each English field only when
+                        // translateHeader is exactly "yes".
+                        if(values.header["translateHeader"] == "yes"){
+                            String header = "رقم الطلب ";
+                            Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
+                                
+                            CreateBill.Image(headerImage);
+                        }
+                        
+                        CreateBill.DoubleWidth2();
+                        CreateBill.BoldMode(values.header["billNo"]);
+                        CreateBill.NormalWidth();
+                        CreateBill.NewLines(2);
+                    }
+
+                    if(values.header["customerName"] != "")
+                    {
+                        if(values.header["translateHeader"] == "yes"){
+                            String header = "العميل ";
+                            Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
+                                
+                            CreateBill.Image(headerImage);
+                        }
+                        CreateBill.BoldMode("Customer: " + values.header["customerName"]);
+                    }
+                    if(values.header["customerPhone"] != "")
+                    {
+                        if(values.header["translateHeader"] == "yes"){
+                            String header = "الجوال ";
+                            Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
+                                
+                            CreateBill.Image(headerImage);
+                        }
+                        CreateBill.BoldMode("Phone: " + values.header["customerPhone"]);
+                        CreateBill.NewLines(2);
+                    }
+                    if(values.header["dateOfReceipt"] != "")
+                    {
+                        if(values.header["translateHeader"] == "yes"){
+                            String header = "تاريخ استلام";
+                            Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
+                                
+                            CreateBill.Image(headerImage);
+                        }
+                        CreateBill.BoldMode("Date of Receipt: " + values.header["dateOfReceipt"]);
+                    }
+                    if(values.header["dateOfDelivery"] != "")
+                    {
+                        if(values.header["translateHeader"] == "yes"){
+                            String header = "تاريخ التسليم";
+                            Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
+                                
+                            CreateBill.Image(headerImage);
+                        }
+                        CreateBill.BoldMode("Date of Delivery: " + values.header["dateOfDelivery"]);
+                        CreateBill.NewLines(2);
+                    }
+                    
+                    CreateBill.Separator();
+                    String columnHeading = "المجموع      السعر   العدد                                   الصنف   رقم";
+                    Bitmap textImage = ConvertArabicTextToImage(columnHeading, "Arial", 20, Color.White, Color.Black,4000,170);
+                    CreateBill.Append("SL  Item                     Qty   Price   Total");
+                    CreateBill.Image(textImage);
+                    CreateBill.Separator();
+                    // Condensed mode covers only the item rows. It is switched off after the loop
+                    // so the totals print at normal size.
+                    CreateBill.CondensedMode(PrinterModeState.On);
+                    float totalQuantity = 0;
+                    
+                    for (var i = 0; i < values.lineItems.Length; i++)
+                    {
+                        string itemName = processStringLen(values.lineItems[i]["itemName"],35,"end");
+                        string quantity = processStringLen(values.lineItems[i]["quantity"],5,"begin");
+                        string itemAmount = processStringLen(values.lineItems[i]["itemAmount"],7,"begin");
+                        string rate = processStringLen(values.lineItems[i]["rate"],7,"begin");
+                        totalQuantity = totalQuantity + float.Parse(values.lineItems[i]["quantity"]);
+                        // Item fields are concatenated with no edge alignment. Their fixed widths
+                        // from processStringLen keep the columns roughly aligned.
+                        CreateBill.Font((i + 1).ToString() + " " + itemName + quantity + "   " + itemAmount + "   " + rate,Fonts.FontB);
+                        if(values.lineItems[i]["secItemName"] != "")
+                        {
+                            Bitmap subNameImage = ConvertArabicTextToImage(values.lineItems[i]["secItemName"], "Arial", 20, Color.White, Color.Black,4000,172);
+                            CreateBill.Image(subNameImage);
+                        }
+                        if (values.lineItems[i]["isaddons"].ToString() == "true")
+                        {
+                            var resultString = values.lineItems[i]["addons"].Split(new[] { ';' });
+                            
+                            foreach(string addon in resultString){
+                                string addonsubname = addon.Split(new[] { ','})[0];
+                                if(addonsubname == ""){break;}
+                                string addonprice = addon.Split(new[] { ','})[1];
+                                string addonrate = addon.Split(new[] { ','})[2];
+                                CreateBill.Font(" " + addonsubname ,Fonts.FontB);
+                            }
+                            
+                        }
+                        if (values.lineItems[i]["itemNote"] != "")
+                        {
+                            CreateBill.Font("  "+values.lineItems[i]["itemNote"],Fonts.FontA);
+                        }
+                        
+                        CreateBill.NewLines(2);
+                    }
+                    CreateBill.CondensedMode(PrinterModeState.Off);
+                    CreateBill.Separator();
+                    CreateBill.DoubleWidth2();
+                    CreateBill.Font("Total items         " + totalQuantity.ToString(),Fonts.FontB);
+                    CreateBill.NormalWidth();
+                    CreateBill.Separator();
+                    CreateBill.AlignRight();
+    
+                    for (var i = 0; i < values.paymentSummary.Length; i++)
+                    {
+                        CreateBill.Append(values.paymentSummary[i]["key"] + ":         " + values.paymentSummary[i]["value"]);
+                    }
+                    CreateBill.Separator('*');
+                    CreateBill.AlignLeft();
+                    for (var i = 0; i < values.billSummary.Length; i++)
+                    {
+                        CreateBill.Append(values.billSummary[i]["key"] + " : " + values.billSummary[i]["value"]);
+                    }
+                    
+                    if (values.header["orderNote"] != "") { 
+                        CreateBill.NewLines(2);
+                        CreateBill.DoubleWidth2();
+                        CreateBill.Font(values.header["orderNote"],Fonts.FontA);
+                        CreateBill.NewLines(2);
+                        CreateBill.NormalWidth();
+                    }
+                    
+    
+                    if (values.flags["qrcode"] == "true" && values.header["website"] != "")
+                    {   
+                        CreateBill.NewLines(2);
+                        CreateBill.AlignCenter();
+                        CreateBill.QrCode(values.header["website"]);
+                        CreateBill.Append(values.header["website"]);
+                        CreateBill.NewLines(2);
+                    }
+                    
+    
+                    if (values.settings["termsCondition"] != "")
+                    {   
+                        CreateBill.Append(values.settings["termsCondition"]);
+                        CreateBill.NewLines(2);
+                    }
+                    if (values.settings["thankYouNote"] != "")
+                    {
+                        CreateBill.Append(values.settings["thankYouNote"]);
+                        CreateBill.NewLines(2);
+                    }
+                    if (values.flags["barcode"] == "true" && values.header["barcode"] != "")
+                    {
+                        CreateBill.Code39(values.header["barcode"]);
+                        CreateBill.NewLines(2);
+                    }
+
+                    int termesConditionsEnArrayLen = values.termesConditionsEn.Length;
+                    int termesConditionsArArrayLen = values.termesConditionsAr.Length;
+
+                    if(termesConditionsEnArrayLen > 0 && termesConditionsArArrayLen > 0){
+                        CreateBill.DoubleWidth2();
+                        CreateBill.UnderlineMode("Terms and Conditions");
+                    }
+                    
+                    for (int termesConditionsEnIndex = 0; termesConditionsEnIndex < termesConditionsEnArrayLen; termesConditionsEnIndex++)
+                    {
+                        string termesConditionsEnTitle = values.termesConditionsEn[termesConditionsEnIndex]["title"];
+                        string termesConditionsEnValues = values.termesConditionsEn[termesConditionsEnIndex]["values"];
+                        string[] termesConditionsEnValueArray = termesConditionsEnValues.Split(new[] { '#'});
+
+                        CreateBill.NewLines(2);
+
+                        Bitmap termesConditionsEnHeadingImage = ConvertArabicTextToImage(termesConditionsEnTitle, "Arial", 20, Color.White, Color.Black, 4000, 200);
+                        CreateBill.Image(termesConditionsEnHeadingImage);
+                        // USB wraps at 63 English and 75 Arabic characters, different from the
+                        // NETWORK values, to match this printer's image scaling.
+                        int chunkSize = 63;
+                        foreach(string iString in termesConditionsEnValueArray)
+                        {   
+                            IEnumerable<string> lines = iString.Select((c, index) => new { c, index })
+                                .GroupBy(x => x.index / chunkSize)
+                                .Select(group => group.Select(elem => elem.c))
+                                .Select(chars => new string(chars.ToArray()));
+                            foreach(string line in lines)
+                            {
+                                Bitmap termesConditionsEnImage = ConvertArabicTextToImage(line, "Arial", 15, Color.White, Color.Black, 4000, 170);
+        
+                                CreateBill.Image(termesConditionsEnImage);
+                            }
+                        }
+                    }
+
+                    for (int termesConditionsArIndex = 0; termesConditionsArIndex < termesConditionsArArrayLen; termesConditionsArIndex++)
+                    {
+                        string termesConditionsArTitle = values.termesConditionsAr[termesConditionsArIndex]["title"];
+                        string termesConditionsArValues = values.termesConditionsAr[termesConditionsArIndex]["values"];
+                        string[] termesConditionsArValueArray = termesConditionsArValues.Split(new[] { '#'});
+
+                        CreateBill.NewLines(2);
+
+                        Bitmap termesConditionsArHeadingImage = ConvertArabicTextToImage(termesConditionsArTitle, "Arial", 22, Color.White, Color.Black, 4000, 200);
+                        CreateBill.Image(termesConditionsArHeadingImage);
+
+                        int chunkSize = 75;
+                        foreach(string iString in termesConditionsArValueArray)
+                        {   
+                            IEnumerable<string> lines = iString.Select((c, index) => new { c, index })
+                                .GroupBy(x => x.index / chunkSize)
+                                .Select(group => group.Select(elem => elem.c))
+                                .Select(chars => new string(chars.ToArray()));
+                            foreach(string line in lines)
+                            {
+                                Bitmap termesConditionsArImage = ConvertArabicTextToImage(line, "Arial", 16, Color.White, Color.Black, 4000, 170);
+        
+                                CreateBill.Image(termesConditionsArImage);
+                            }
+                        }
+                    }
+
+                    CreateBill.NewLines(2);
+                    CreateBill.AlignCenter();
+                    DateTime curDate = DateTime.Now;
+                    CreateBill.Append("Printed on : "+curDate.ToString("f"));
+                    CreateBill.AlignCenter();
+                    CreateBill.FullPaperCut();
+    
+                    // All USB output is buffered and sent to the printer only here. An exception
+                    // before this point prints nothing.
+                    CreateBill.PrintDocument();
+                }
+                result = "Success";
+                return result;
+                
+            }
+            catch (Exception ex)
+            {
+                Logger.LogInformation(ex.Message);
+                // Waits two seconds before disposing after a failure, giving any data already sent
+                // time to flush. CreateBill may still be the initial empty string, in which case
+                // Dispose throws from inside the catch and escapes this method.
+                Task.Delay(2000).Wait();
+                CreateBill.Dispose();
+                return ex.Message;
+            }
+    
+        }
+    }
+}
