@@ -35,7 +35,7 @@ namespace MQTT.Printerpos
                 {
                     isNetworPrinter = false;
                 }
-                printer = checkTypePrinter(printer, isNetworPrinter, POSdata);
+                printer = checkTypePrinter(printer, POSdata);
 
 
                 string printerLogoPath = POSdata.settings["printLogoFile"];
