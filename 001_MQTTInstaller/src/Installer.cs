@@ -86,7 +86,7 @@ namespace MQTT.Installer
             response users = new response();
             try
             {
-                string baseUri = "https://www.vendor.example/api/v1/register-new-printer-license";
+                string baseUri = Environment.GetEnvironmentVariable("LICENCE_SERVER_URI") ?? "https://www.vendor.example/api/v1/register-new-printer-license";
                 ServicePointManager.Expect100Continue = true;
                 // This is process-wide, so later requests from this process also use TLS 1.2.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
