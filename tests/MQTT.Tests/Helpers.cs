@@ -62,12 +62,14 @@ namespace MQTT.Tests
             try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; }
         });
 
-        public static Process Start(string file, string arguments)
+        public static Process Start(string file, string arguments, string home = null)
         {
-            var process = Process.Start(new ProcessStartInfo(file, arguments)
+            var start = new ProcessStartInfo(file, arguments)
             {
                 UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
-            });
+            };
+            if (home != null) start.EnvironmentVariables["HOME"] = home;
+            var process = Process.Start(start);
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             return process;

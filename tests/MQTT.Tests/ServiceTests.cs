@@ -17,12 +17,11 @@ namespace MQTT.Tests
             private readonly string config;
             private Process mosquitto;
 
-            public Broker()
+            public Broker(string dir, string settings = "")
             {
-                string dir = Helpers.TempDir();
                 Helpers.Start("mosquitto_passwd", "-b -c " + dir + "passwords shop shop").WaitForExit();
                 config = dir + "mosquitto.conf";
-                File.WriteAllText(config, "listener " + Port + " 127.0.0.1\nallow_anonymous false\npassword_file " + dir + "passwords\n");
+                File.WriteAllText(config, "listener " + Port + " 127.0.0.1\nallow_anonymous false\npassword_file " + dir + "passwords\n" + settings);
             }
 
             public void Start()
@@ -56,14 +55,14 @@ namespace MQTT.Tests
             private readonly string dir = Helpers.TempDir();
             private readonly Process process;
 
-            public Service(int brokerPort, bool marker)
+            public Service(int brokerPort, bool marker, bool secure = false, string home = null)
             {
                 foreach (string file in Directory.GetFiles(Helpers.Dir, "*.dll").Concat(new[] { Helpers.Dir + "MQTTService.exe" }))
                     File.Copy(file, dir + Path.GetFileName(file));
                 File.WriteAllText(dir + "MQTTService.exe.config",
-                    File.ReadAllText(Helpers.Dir + "MQTTService.exe.config").Replace("\"1883\"", "\"" + brokerPort + "\""));
+                    File.ReadAllText(Helpers.Dir + "MQTTService.exe.config").Replace("\"1883\"", "\"" + brokerPort + "\"").Replace("\"false\"", "\"" + secure.ToString().ToLower() + "\""));
                 if (marker) File.Create(dir + "shop42.trt").Dispose();
-                process = Helpers.Start("mono-service", "--no-daemon -l:" + dir + "service.lock -d:" + dir + " MQTTService.exe");
+                process = Helpers.Start("mono-service", "--no-daemon -l:" + dir + "service.lock -d:" + dir + " MQTTService.exe", home);
             }
 
             public string Log => Helpers.Read(dir + "log/" + DateTime.Today.ToString("yyyyMMdd") + ".txt");
@@ -79,7 +78,7 @@ namespace MQTT.Tests
         [Fact]
         public void With_the_marker_the_service_subscribes_to_the_key_and_prints_each_message()
         {
-            using (var broker = new Broker())
+            using (var broker = new Broker(Helpers.TempDir()))
             using (var printer = new Listener())
             {
                 broker.Start();
@@ -111,7 +110,7 @@ namespace MQTT.Tests
         [Fact]
         public void The_service_retries_until_the_broker_is_up_and_reconnects_after_a_drop()
         {
-            using (var broker = new Broker())
+            using (var broker = new Broker(Helpers.TempDir()))
             using (var printer = new Listener())
             using (var service = new Service(broker.Port, true))
             {
@@ -125,6 +124,25 @@ namespace MQTT.Tests
                 Thread.Sleep(1000);
                 broker.Publish(Job("invoice_print", printer));
                 Assert.True(Helpers.WaitFor(() => printer.Text.Contains("TAX INVOICE\n")));
+            }
+        }
+    
+        [Fact]
+        public void With_mqttSecure_the_service_connects_over_tls()
+        {
+            // A CA of the test's own, trusted in the service's certificate store, signs the broker's certificate.
+            string dir = Helpers.TempDir();
+            Process certificates = Helpers.Start("sh", "-c \"cd " + dir + " && openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=ca -keyout ca.key -out ca.crt"
+                + " && openssl req -x509 -newkey rsa:2048 -nodes -days 1 -subj /CN=localhost -addext subjectAltName=DNS:localhost -CA ca.crt -CAkey ca.key -keyout broker.key -out broker.crt"
+                + " && chmod 644 * && HOME=" + dir + " cert-sync --user ca.crt\"");
+            Assert.True(certificates.WaitForExit(60000) && certificates.ExitCode == 0);
+            using (var broker = new Broker(dir, "certfile " + dir + "broker.crt\nkeyfile " + dir + "broker.key\n"))
+            {
+                broker.Start();
+                using (var service = new Service(broker.Port, true, true, dir))
+                {
+                    Assert.True(service.Logged("Client connected"));
+                }
             }
         }
     }
