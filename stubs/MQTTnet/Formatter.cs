@@ -8,7 +8,7 @@ using MQTTnet.Client.Options;
 
 namespace MQTTnet.Formatter
 {
-    public enum MqttControlPacketType { Connect = 1, ConnAck = 2, Publish = 3, PubAck = 4, Subscribe = 8, SubAck = 9, PingReq = 12, PingResp = 13 }
+    public enum MqttControlPacketType { Connect = 1, ConnAck = 2, Publish = 3, PubAck = 4, Subscribe = 8, PingReq = 12 }
 
     public class MqttPacket
     {

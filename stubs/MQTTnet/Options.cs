@@ -6,7 +6,7 @@ using MQTTnet.Protocol;
 
 namespace MQTTnet.Protocol
 {
-    public enum MqttQualityOfServiceLevel { AtMostOnce, AtLeastOnce, ExactlyOnce }
+    public enum MqttQualityOfServiceLevel { AtLeastOnce = 1 }
 }
 
 namespace MQTTnet
