@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Printing;
 using System.Drawing;
+using System.Globalization;
 using System.Threading.Tasks;
 using ESCPOS_NET;
 using ESCPOS_NET.Emitters;
@@ -18,8 +19,8 @@ namespace MQTT.Printerpos
         /// <summary>
         /// Prints one bill for the printer named in settings["printerType"] (SERIAL, NETWORK or
         /// USB, any case). Returns "Success" once the chosen branch has sent its output, or the
-        /// exception message if any step throws. An unknown printer type sends nothing and still
-        /// returns "Success".
+        /// exception message if any step throws. Any other printer type sends nothing and returns
+        /// an error message.
         /// </summary>
         public string printInvoice(POS values)
         {
@@ -41,8 +42,7 @@ namespace MQTT.Printerpos
                 }
     
                 // The printer object must exist before any branch writes to it. If it cannot be
-                // created, the exception goes to the catch, which then disposes whatever
-                // CreateBill holds.
+                // created, the exception goes to the catch, which returns its message.
                 CreateBill = checkTypePrinter(CreateBill,values);
                 if (values.settings["printerType"].ToUpper() == "SERIAL")
                 {
@@ -307,10 +307,9 @@ namespace MQTT.Printerpos
                         string quantity = processStringLen(values.lineItems[i]["quantity"],5,"begin");
                         string itemAmount = processStringLen(values.lineItems[i]["itemAmount"],7,"begin");
                         string rate = processStringLen(values.lineItems[i]["rate"],7,"begin");
-                        // float.Parse uses the current culture, so a quantity such as "1.5" can
-                        // fail or misread on a machine with comma decimals. A non-numeric quantity
-                        // throws and aborts the bill.
-                        totalQuantity = totalQuantity + float.Parse(values.lineItems[i]["quantity"]);
+                        // Quantities use a decimal point whatever the machine's culture. A
+                        // non-numeric quantity throws and aborts the bill.
+                        totalQuantity = totalQuantity + float.Parse(values.lineItems[i]["quantity"], CultureInfo.InvariantCulture);
                         CreateBill.Write(ByteSplicer.Combine(e.PrintLine(EdgeAlignItemsPrint((i + 1).ToString() + " " + itemName , quantity + "   " + itemAmount + "   " + rate))));
                         // secItemName is the second-language name and is printed as an image under
                         // the item line.
@@ -489,10 +488,13 @@ namespace MQTT.Printerpos
                     {
                         string base64Value =values.settings["printLogoFile"];
                         base64Value = base64Value.Substring(base64Value.LastIndexOf(',') + 1);
-                        Bitmap bitmap = Base64StringToBitmap(base64Value);
                         // The logo is resized to a fixed 3000x900 regardless of its aspect ratio,
                         // so other proportions are stretched.
-                        CreateBill.Image(new Bitmap(bitmap, new System.Drawing.Size(3000, 900)));
+                        using (Bitmap bitmap = Base64StringToBitmap(base64Value))
+                        using (Bitmap logo = new Bitmap(bitmap, new System.Drawing.Size(3000, 900)))
+                        {
+                            CreateBill.Image(logo);
+                        }
                         CreateBill.Append("\n");
                     }
                     CreateBill.AlignCenter();
@@ -595,7 +597,7 @@ namespace MQTT.Printerpos
                         string quantity = processStringLen(values.lineItems[i]["quantity"],5,"begin");
                         string itemAmount = processStringLen(values.lineItems[i]["itemAmount"],7,"begin");
                         string rate = processStringLen(values.lineItems[i]["rate"],7,"begin");
-                        totalQuantity = totalQuantity + float.Parse(values.lineItems[i]["quantity"]);
+                        totalQuantity = totalQuantity + float.Parse(values.lineItems[i]["quantity"], CultureInfo.InvariantCulture);
                         // Item fields are concatenated with no edge alignment. Their fixed widths
                         // from processStringLen keep the columns roughly aligned.
                         CreateBill.Font((i + 1).ToString() + " " + itemName + quantity + "   " + itemAmount + "   " + rate,Fonts.FontB);
@@ -752,6 +754,10 @@ namespace MQTT.Printerpos
                     // before this point prints nothing.
                     CreateBill.PrintDocument();
                 }
+                if (!new[] { "SERIAL", "NETWORK", "USB" }.Contains(values.settings["printerType"].ToUpper()))
+                {
+                    throw new NotSupportedException("Cannot print a bill on printer type " + values.settings["printerType"]);
+                }
                 result = "Success";
                 return result;
                 
@@ -760,10 +766,10 @@ namespace MQTT.Printerpos
             {
                 Logger.LogInformation(ex.Message);
                 // Waits two seconds before disposing after a failure, giving any data already sent
-                // time to flush. CreateBill may still be the initial empty string, in which case
-                // Dispose throws from inside the catch and escapes this method.
+                // time to flush. CreateBill may still be the initial empty string, which has nothing
+                // to dispose.
                 Task.Delay(2000).Wait();
-                CreateBill.Dispose();
+                (CreateBill as IDisposable)?.Dispose();
                 return ex.Message;
             }
     

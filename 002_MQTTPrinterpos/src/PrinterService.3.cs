@@ -5,6 +5,7 @@ using ESC_POS_USB_NET.Printer;
 using System;
 using System.Drawing;
 using System.Drawing.Printing;
+using System.Globalization;
 using System.Linq;
 
 namespace MQTT.Printerpos
@@ -16,9 +17,9 @@ namespace MQTT.Printerpos
         /// <summary>
         /// Prints one order slip on the printer chosen by settings["printerType"] and returns
         /// "Success" or the exception message. Only NETWORK and USB produce output. For any other
-        /// type, SERIAL included, nothing is printed, yet "Success" is still returned if the device
-        /// lookup does not throw. Header, label and setting keys must all exist and be non-null,
-        /// because values are compared with "" or upper-cased directly.
+        /// type, SERIAL included, nothing is printed and an error message is returned. Header,
+        /// label and setting keys must all exist and be non-null, because values are compared
+        /// with "" or upper-cased directly.
         /// </summary>
         public string printStorePrint(POS values)
         {
@@ -81,7 +82,7 @@ namespace MQTT.Printerpos
                         // quantities "2" and "1.5" give 3.5. A quantity that is not a number
                         // throws here, and the slip stops partway with the exception message
                         // returned.
-                        totinCount += float.Parse(values.lineItems[i]["quantity"]);
+                        totinCount += float.Parse(values.lineItems[i]["quantity"], CultureInfo.InvariantCulture);
 
                         device.Write(ByteSplicer.Combine(e.PrintLine(((i + 1).ToString() + " " + itemName + "  " + qty))));
 
@@ -226,7 +227,7 @@ namespace MQTT.Printerpos
                     {
                         String itemName = processStringLen(values.lineItems[i]["itemName"], 37, "end");
                         String qty = processStringLen(values.lineItems[i]["quantity"], 5, "begin");
-                        quanCount += float.Parse(values.lineItems[i]["quantity"]);
+                        quanCount += float.Parse(values.lineItems[i]["quantity"], CultureInfo.InvariantCulture);
                         device.Font((i + 1).ToString() + " " + itemName + "  " + qty, ESC_POS_USB_NET.Enums.Fonts.FontA);
                         if (values.lineItems[i]["isaddons"].ToString() == "true")
                         {
@@ -274,6 +275,10 @@ namespace MQTT.Printerpos
                     device.PrintDocument();
 
                 }
+                if (!new[] { "NETWORK", "USB" }.Contains(values.settings["printerType"].ToUpper()))
+                {
+                    throw new NotSupportedException("Cannot print a store slip on printer type " + values.settings["printerType"]);
+                }
                 returnVal = "Success";
                 return returnVal;
             }
@@ -282,6 +287,7 @@ namespace MQTT.Printerpos
                 // Only the message is logged and returned, and the stack trace is dropped. The
                 // caller must tell success from failure by comparing the result with "Success".
                 Logger.LogInformation(eX.Message);
+                (device as IDisposable)?.Dispose();
 
                 return eX.Message;
             }

@@ -197,6 +197,10 @@ namespace MQTT.Printerpos
                     // until PrintDocument.
                     printer.PrintDocument();
                 }
+                if (!new[] { "NETWORK", "USB" }.Contains(values.settings["printerType"].ToUpper()))
+                {
+                    throw new NotSupportedException("Cannot print labels on printer type " + values.settings["printerType"]);
+                }
                 response = "Success";
                 return response;
             }
@@ -205,6 +209,7 @@ namespace MQTT.Printerpos
                 // Any failure, including a missing settings key or a bad number, is returned as
                 // its message instead of "Success".
                 Logger.LogInformation(ex.Message);
+                (printer as IDisposable)?.Dispose();
                 return ex.Message;
             }
         }
@@ -265,12 +270,13 @@ namespace MQTT.Printerpos
             // 10-point font is about 83 pixels tall, so width and Height must allow for that.
             bmp.SetResolution(600, 600);
             using (Graphics graphics = Graphics.FromImage(bmp))
+            using (SolidBrush background = new SolidBrush(bgcolor), foreground = new SolidBrush(fcolor))
             {
                 Font font = new Font(fontname, fontsize, FontStyle.Bold);
                 // The background fill covers the whole bitmap before the text is drawn, so any
                 // area outside the text is in the given background color.
-                graphics.FillRectangle(new SolidBrush(bgcolor), 0, 0, bmp.Width, bmp.Height);
-                graphics.DrawString(txt, font, new SolidBrush(fcolor), 0, 0);
+                graphics.FillRectangle(background, 0, 0, bmp.Width, bmp.Height);
+                graphics.DrawString(txt, font, foreground, 0, 0);
                 graphics.Flush();
                 font.Dispose();
                 graphics.Dispose();
@@ -287,7 +293,12 @@ namespace MQTT.Printerpos
                 byte[] byteBuffer = Convert.FromBase64String(base64String);
                 MemoryStream memoryStream = new MemoryStream(byteBuffer);
                 memoryStream.Position = 0;
-                bmpReturn = (Bitmap)Image.FromStream(memoryStream);
+                // An image read from a stream needs that stream as long as it lives, so a copy
+                // is returned and the stream can be closed.
+                using (Image image = Image.FromStream(memoryStream))
+                {
+                    bmpReturn = new Bitmap(image);
+                }
                 memoryStream.Close();
                 memoryStream = null;
                 byteBuffer = null;

@@ -13,8 +13,8 @@ namespace MQTT.Printerpos
     public partial class PrinterService
     {
         /// <summary>
-        /// Always returns "Success", even when the print fails. The exception message only goes to
-        /// the log.
+        /// Returns "Success", or the exception message when the print fails. The message also goes
+        /// to the log.
         /// </summary>
         public string printTestPrint(dynamic request)
         {
@@ -81,14 +81,16 @@ namespace MQTT.Printerpos
                     e.FullCut()
                 ));
                 // Waits printTaskSec milliseconds, not seconds, before disposing, so the queued
-                // bytes can reach the printer first. A missing or non-numeric value throws here
-                // and skips Dispose.
+                // bytes can reach the printer first. A missing or non-numeric value throws here,
+                // and the catch disposes the printer.
                 Task.Delay(Convert.ToInt32(POSdata.settings["printTaskSec"])).Wait();
                 printer.Dispose();
             }
             catch (Exception e)
             {
                 Logger.LogInformation(e.Message);
+                (printer as IDisposable)?.Dispose();
+                return e.Message;
             }
             return "Success";
         }

@@ -80,12 +80,13 @@ namespace MQTT.Tests
         public static string Read(string file) => File.Exists(file) ? Latin1.GetString(File.ReadAllBytes(file)) : "";
     }
 
-    // A network printer, or a port that nothing should reach: keeps the bytes of every connection.
+    // A network printer, or a port that nothing should reach: keeps the bytes of every connection and
+    // counts the connections that the printer's side closed.
     public sealed class Listener : IDisposable
     {
         private readonly TcpListener listener;
         private readonly MemoryStream bytes = new MemoryStream();
-        public int Connections;
+        public int Connections, Closed;
 
         public Listener(int port = 0)
         {
@@ -113,6 +114,7 @@ namespace MQTT.Tests
                         using (client)
                             while ((count = client.GetStream().Read(buffer, 0, buffer.Length)) > 0)
                                 lock (bytes) bytes.Write(buffer, 0, count);
+                        Interlocked.Increment(ref Closed);
                     }) { IsBackground = true }.Start();
                 }
             }

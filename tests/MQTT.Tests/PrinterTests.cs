@@ -36,6 +36,9 @@ namespace MQTT.Tests
                 // Logo, column heading, the second-language name and five lines of terms.
                 Assert.Equal(8, Helpers.Count(text, Raster));
             }
+            string closedPort = Helpers.FreePort().ToString();
+            POS unreachable = JsonConvert.DeserializeObject<POS>(Helpers.Job("invoice_print", "NETWORK", job => job["settings"]["printerPortNo"] = closedPort));
+            Assert.Contains("refused", service.printInvoice(unreachable));
         }
 
         [Fact]
@@ -85,6 +88,11 @@ namespace MQTT.Tests
             service.print(Helpers.Job("label_print", "USB", At("printerName", usb)));
             AssertHolds(Helpers.Read(usb), "Burger\nCheese\n" + Cut, "Tea\nSugar\n" + Cut);
             Assert.Equal(4, Helpers.Count(Helpers.Read(usb), Cut));
+            using (var line = new SerialLine())
+            {
+                POS job = JsonConvert.DeserializeObject<POS>(Helpers.Job("label_print", "SERIAL", At("printerCOMPortName", line.Device)));
+                Assert.Equal("Cannot print labels on printer type SERIAL", service.PrintLabel(job));
+            }
         }
 
         [Fact]
@@ -95,13 +103,18 @@ namespace MQTT.Tests
                 service.print(Helpers.Job("store_print", "NETWORK", At(printer)));
                 Assert.True(Helpers.WaitFor(() => printer.Text.EndsWith(Cut)));
                 AssertHolds(printer.Text, "Corner Cafe\n", "1 Burger", "      2\n", "    Cheese-2 x 1\n", "2 Tea", "    1.5\n", "Total items : 3.5\n");
+                // A quantity that is not a number stops the slip, and the connection is closed.
+                POS job = JsonConvert.DeserializeObject<POS>(Helpers.Job("store_print", "NETWORK", j => { At(printer)(j); j["lineItems"][1]["quantity"] = "x"; }));
+                Assert.NotEqual("Success", service.printStorePrint(job));
+                Assert.True(Helpers.WaitFor(() => printer.Closed == 2));
             }
             string usb = Helpers.TempDir() + "lp0";
             service.print(Helpers.Job("store_print", "USB", At("printerName", usb)));
             AssertHolds(Helpers.Read(usb), "1 Burger", "    Cheese\n", "2 Tea", "    1.5\n", "Total items = 3.5\n", Cut);
             using (var line = new SerialLine())
             {
-                service.print(Helpers.Job("store_print", "SERIAL", At("printerCOMPortName", line.Device)));
+                POS job = JsonConvert.DeserializeObject<POS>(Helpers.Job("store_print", "SERIAL", At("printerCOMPortName", line.Device)));
+                Assert.Equal("Cannot print a store slip on printer type SERIAL", service.printStorePrint(job));
                 System.Threading.Thread.Sleep(1000);
                 Assert.Equal("", line.Text);
             }
@@ -120,6 +133,11 @@ namespace MQTT.Tests
                     Assert.True(Helpers.WaitFor(() => text().EndsWith(Cut)));
                     AssertHolds(text(), Raster, "Corner Cafe\n", "VAT 998877\n", "1P0https://shop.example/r/1001", "Have a nice day\n", "\x1dkF\x08" + "10012026");
                 }
+                // A missing website fails after the header was sent: the error comes back and the
+                // connection is closed.
+                string noWebsite = Helpers.Job("", "NETWORK", j => { At(printer)(j); ((Newtonsoft.Json.Linq.JObject)j["header"]).Remove("website"); });
+                Assert.Contains("website", service.printTestPrint(noWebsite));
+                Assert.True(Helpers.WaitFor(() => printer.Closed == 2));
             }
         }
     }
