@@ -294,6 +294,7 @@ namespace MQTT.Printerpos
                     e.SetStyles(PrintStyle.FontB),
                     e.PrintLine("----------------------------------------------------------------")
                     ));
+                    textImage.Dispose();
                     // This is a sum of parsed quantities, not a count of lines. For example
                     // quantities "2" and "1.5" print "Total items: 3.5".
                     float totalQuantity = 0;
@@ -317,6 +318,7 @@ namespace MQTT.Printerpos
                         {
                             Bitmap subNameImage = ConvertArabicTextToImage(values.lineItems[i]["secItemName"], "Arial", 20, Color.White, Color.Black, 4000, 180);
                             CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(subNameImage),true,true,600,10)));
+                            subNameImage.Dispose();
                         }
                         if (values.lineItems[i]["isaddons"].ToString() == "true")
                         {
@@ -417,6 +419,7 @@ namespace MQTT.Printerpos
                         string[] termesConditionsEnValueArray = termesConditionsEnValues.Split(new[] { '#'});
                         Bitmap termesConditionsEnHeadingImage = ConvertArabicTextToImage(termesConditionsEnTitle, "Arial", 20, Color.White, Color.Black, 4000, 200);
                         CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsEnHeadingImage),true,true,600,10)));
+                        termesConditionsEnHeadingImage.Dispose();
                         // The English text is wrapped every 58 characters, with no regard for word
                         // boundaries. For example a 130-character paragraph becomes lines of 58,
                         // 58 and 14 characters, and words can be split between lines.
@@ -437,6 +440,7 @@ namespace MQTT.Printerpos
                                 Bitmap termesConditionsEnImage = ConvertArabicTextToImage(line, "Arial", 15, Color.White, Color.Black, 4000, 200);
         
                                 CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsEnImage),true,true,600,10)));
+                                termesConditionsEnImage.Dispose();
                             }
                         }
                     }
@@ -448,6 +452,7 @@ namespace MQTT.Printerpos
                         string[] termesConditionsArValueArray = termesConditionsArValues.Split(new[] { '#'});
                         Bitmap termesConditionsArHeadingImage = ConvertArabicTextToImage(termesConditionsArTitle, "Arial", 20, Color.White, Color.Black, 4000, 200);
                         CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsArHeadingImage),true,true,600,10)));
+                        termesConditionsArHeadingImage.Dispose();
                         // The Arabic text wraps at 72 characters, wider than the English 58,
                         // because of its narrower glyph width in the image.
                         int chunkSize = 72;
@@ -462,6 +467,7 @@ namespace MQTT.Printerpos
                                 Bitmap termesConditionsArImage = ConvertArabicTextToImage(line, "Arial", 15, Color.White, Color.Black, 4000, 200);
         
                                 CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsArImage),true,true,600,10)));
+                                termesConditionsArImage.Dispose();
                             }
                         }
                     }
@@ -529,6 +535,7 @@ namespace MQTT.Printerpos
                             Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
                                 
                             CreateBill.Image(headerImage);
+                            headerImage.Dispose();
                         }
                         
                         CreateBill.DoubleWidth2();
@@ -544,6 +551,7 @@ namespace MQTT.Printerpos
                             Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
                                 
                             CreateBill.Image(headerImage);
+                            headerImage.Dispose();
                         }
                         CreateBill.BoldMode("Customer: " + values.header["customerName"]);
                     }
@@ -554,6 +562,7 @@ namespace MQTT.Printerpos
                             Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
                                 
                             CreateBill.Image(headerImage);
+                            headerImage.Dispose();
                         }
                         CreateBill.BoldMode("Phone: " + values.header["customerPhone"]);
                         CreateBill.NewLines(2);
@@ -565,6 +574,7 @@ namespace MQTT.Printerpos
                             Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
                                 
                             CreateBill.Image(headerImage);
+                            headerImage.Dispose();
                         }
                         CreateBill.BoldMode("Date of Receipt: " + values.header["dateOfReceipt"]);
                     }
@@ -575,6 +585,7 @@ namespace MQTT.Printerpos
                             Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
                                 
                             CreateBill.Image(headerImage);
+                            headerImage.Dispose();
                         }
                         CreateBill.BoldMode("Date of Delivery: " + values.header["dateOfDelivery"]);
                         CreateBill.NewLines(2);
@@ -585,6 +596,7 @@ namespace MQTT.Printerpos
                     Bitmap textImage = ConvertArabicTextToImage(columnHeading, "Arial", 20, Color.White, Color.Black,4000,170);
                     CreateBill.Append("SL  Item                     Qty   Price   Total");
                     CreateBill.Image(textImage);
+                    textImage.Dispose();
                     CreateBill.Separator();
                     // Condensed mode covers only the item rows. It is switched off after the loop
                     // so the totals print at normal size.
@@ -605,6 +617,7 @@ namespace MQTT.Printerpos
                         {
                             Bitmap subNameImage = ConvertArabicTextToImage(values.lineItems[i]["secItemName"], "Arial", 20, Color.White, Color.Black,4000,172);
                             CreateBill.Image(subNameImage);
+                            subNameImage.Dispose();
                         }
                         if (values.lineItems[i]["isaddons"].ToString() == "true")
                         {
@@ -698,6 +711,7 @@ namespace MQTT.Printerpos
 
                         Bitmap termesConditionsEnHeadingImage = ConvertArabicTextToImage(termesConditionsEnTitle, "Arial", 20, Color.White, Color.Black, 4000, 200);
                         CreateBill.Image(termesConditionsEnHeadingImage);
+                        termesConditionsEnHeadingImage.Dispose();
                         // USB wraps at 63 English and 75 Arabic characters, different from the
                         // NETWORK values, to match this printer's image scaling.
                         int chunkSize = 63;
@@ -712,6 +726,7 @@ namespace MQTT.Printerpos
                                 Bitmap termesConditionsEnImage = ConvertArabicTextToImage(line, "Arial", 15, Color.White, Color.Black, 4000, 170);
         
                                 CreateBill.Image(termesConditionsEnImage);
+                                termesConditionsEnImage.Dispose();
                             }
                         }
                     }
@@ -726,6 +741,7 @@ namespace MQTT.Printerpos
 
                         Bitmap termesConditionsArHeadingImage = ConvertArabicTextToImage(termesConditionsArTitle, "Arial", 22, Color.White, Color.Black, 4000, 200);
                         CreateBill.Image(termesConditionsArHeadingImage);
+                        termesConditionsArHeadingImage.Dispose();
 
                         int chunkSize = 75;
                         foreach(string iString in termesConditionsArValueArray)
@@ -739,6 +755,7 @@ namespace MQTT.Printerpos
                                 Bitmap termesConditionsArImage = ConvertArabicTextToImage(line, "Arial", 16, Color.White, Color.Black, 4000, 170);
         
                                 CreateBill.Image(termesConditionsArImage);
+                                termesConditionsArImage.Dispose();
                             }
                         }
                     }

@@ -164,6 +164,7 @@ namespace MQTT.Printerpos
                             // appears only when translateHeader is exactly "yes".
                             Bitmap b = ConvertArabicTextToImage(ret, "Arial", 22, Color.White, Color.Black, 4500, 172);
                             device.Image(b);
+                            b.Dispose();
                         }
                         device.DoubleWidth2();
                         device.BoldMode(values.header["billNo"]);
@@ -178,6 +179,7 @@ namespace MQTT.Printerpos
                             string ret = "العميل ";
                             Bitmap b = ConvertArabicTextToImage(ret, "Arial", 22, Color.White, Color.Black, 4500, 172);
                             device.Image(b);
+                            b.Dispose();
                         }
                         device.BoldMode("Customer: " + values.header["customerName"]);
 
@@ -189,6 +191,7 @@ namespace MQTT.Printerpos
                             string ret = "الجوال ";
                             Bitmap b = ConvertArabicTextToImage(ret, "Arial", 22, Color.White, Color.Black, 4500, 172);
                             device.Image(b);
+                            b.Dispose();
                         }
                         device.BoldMode("Phone: " + values.header["customerPhone"]);
                         device.NewLines(2);
@@ -200,6 +203,7 @@ namespace MQTT.Printerpos
                             string ret = "تاريخ استلام";
                             Bitmap b = ConvertArabicTextToImage(ret, "Arial", 22, Color.White, Color.Black, 4500, 172);
                             device.Image(b);
+                            b.Dispose();
                         }
                         device.BoldMode("Date of Receipt: " + values.header["dateOfReceipt"]);
                     }
@@ -210,6 +214,7 @@ namespace MQTT.Printerpos
                             string ret = "تاريخ التسليم";
                             Bitmap b = ConvertArabicTextToImage(ret, "Arial", 22, Color.White, Color.Black, 4500, 172);
                             device.Image(b);
+                            b.Dispose();
                         }
                         device.BoldMode("Date of Delivery: " + values.header["dateOfDelivery"]);
                         device.NewLines(2);
