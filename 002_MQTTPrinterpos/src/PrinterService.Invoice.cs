@@ -29,7 +29,7 @@ namespace MQTT.Printerpos
             // SERIAL and NETWORK call Write/Dispose on it, while USB calls Append, Image and
             // PrintDocument. A member the returned object lacks fails only at run time and ends up
             // in the catch below.
-            dynamic CreateBill = "";
+            dynamic printer = "";
             try
             {
                 // This checks the column label "itemName", not any line item's name. An empty
@@ -43,7 +43,7 @@ namespace MQTT.Printerpos
     
                 // The printer object must exist before any branch writes to it. If it cannot be
                 // created, the exception goes to the catch, which returns its message.
-                CreateBill = checkTypePrinter(CreateBill,values);
+                printer = checkTypePrinter(printer,values);
                 if (values.settings["printerType"].ToUpper() == "SERIAL")
                 {
                     
@@ -57,20 +57,20 @@ namespace MQTT.Printerpos
                     {
                         // DoubleWidth is set after the logo so that only the hotel name line that
                         // follows prints wide. SetStyles(None) then resets it.
-                        CreateBill.Write(ByteSplicer.Combine(e.CenterAlign(),
+                        printer.Write(ByteSplicer.Combine(e.CenterAlign(),
                                 e.PrintImage(getLogoImage(imagePath), true, true, 150, 1),
                                 e.SetStyles(PrintStyle.DoubleWidth)
                             ));
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["hotelName"]), e.SetStyles(PrintStyle.None)));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["hotelName"]), e.SetStyles(PrintStyle.None)));
                     }
                     else{
-                        CreateBill.Write(ByteSplicer.Combine(e.CenterAlign(),e.SetStyles(PrintStyle.DoubleWidth)));
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["hotelName"]), e.SetStyles(PrintStyle.None)));
+                        printer.Write(ByteSplicer.Combine(e.CenterAlign(),e.SetStyles(PrintStyle.DoubleWidth)));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["hotelName"]), e.SetStyles(PrintStyle.None)));
                     }
                     // Optional header fields are skipped only when equal to "". A null value would
                     // print an empty line here. A missing key throws and aborts the whole bill.
-                    if (values.header["storeId"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["storeId"]))); }
-                    CreateBill.Write(ByteSplicer.Combine(
+                    if (values.header["storeId"] != ""){ printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["storeId"]))); }
+                    printer.Write(ByteSplicer.Combine(
                             e.PrintLine(values.header["address"]),
                             e.PrintLine(values.header["city"]),
                             e.PrintLine(values.header["phone"]),
@@ -78,18 +78,18 @@ namespace MQTT.Printerpos
                     ));
                     // Centring stays on for the shop header and heading and is switched to left
                     // only here, before the bill details.
-                    CreateBill.Write(ByteSplicer.Combine(
+                    printer.Write(ByteSplicer.Combine(
                             e.PrintLine(""),
                             e.LeftAlign()
                     ));
     
-                    if (values.header["licenceNo"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["licenceNo"]))); }
-                    if (values.header["taxNo"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["taxNo"]))); }
+                    if (values.header["licenceNo"] != ""){ printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["licenceNo"]))); }
+                    if (values.header["taxNo"] != ""){ printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["taxNo"]))); }
     
                     // FontB is smaller, so the 56-dash rule is meant to span the paper width in
                     // that font. Bold for the column labels must come after the rule and the style
                     // reset.
-                    CreateBill.Write(ByteSplicer.Combine(
+                    printer.Write(ByteSplicer.Combine(
                     e.SetStyles(PrintStyle.FontB),
                     e.PrintLine("--------------------------------------------------------"),
                     e.SetStyles(PrintStyle.None),
@@ -111,7 +111,7 @@ namespace MQTT.Printerpos
                     for (var i = 0; i < values.lineItems.Length; i++)
                     {
                         
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(EdgeAlignItems((i + 1).ToString() + " " + values.lineItems[i]["itemName"], values.lineItems[i]["itemAmount"] + "   " + values.lineItems[i]["quantity"] + "   " + values.lineItems[i]["rate"]))));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(EdgeAlignItems((i + 1).ToString() + " " + values.lineItems[i]["itemName"], values.lineItems[i]["itemAmount"] + "   " + values.lineItems[i]["quantity"] + "   " + values.lineItems[i]["rate"]))));
     
                         if (values.lineItems[i]["isaddons"].ToString() == "true")
                         {
@@ -120,71 +120,71 @@ namespace MQTT.Printerpos
                             // entry after the last ';' stops the loop through the break. An entry
                             // with fewer than three comma-separated parts throws
                             // IndexOutOfRangeException.
-                            var resultString = values.lineItems[i]["addons"].Split(new[] { ';' });
+                            var addons = values.lineItems[i]["addons"].Split(new[] { ';' });
                             
-                            foreach(string addon in resultString){
+                            foreach(string addon in addons){
                                 string addonsubname = addon.Split(new[] { ','})[0];
                                 // An empty name ends the loop instead of skipping just that entry,
                                 // so any addons after it are never printed.
                                 if(addonsubname == ""){break;}
                                 string addonprice = addon.Split(new[] { ','})[1];
                                 string addonrate = addon.Split(new[] { ','})[2];
-                                CreateBill.Write(ByteSplicer.Combine(e.PrintLine("    " + addonsubname + "-" + addonprice + " x " + addonrate)));
+                                printer.Write(ByteSplicer.Combine(e.PrintLine("    " + addonsubname + "-" + addonprice + " x " + addonrate)));
                             }
                             
                         }
                         if (values.lineItems[i]["itemNote"] != "")
                         {
-                            CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.lineItems[i]["itemNote"])));
+                            printer.Write(ByteSplicer.Combine(e.PrintLine(values.lineItems[i]["itemNote"])));
                         }
                         
                     }
     
                     // RightAlign is sent after the closing rule so that only the payment summary
                     // lines are right-aligned.
-                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("--------------------------------------------------------"),e.RightAlign()));
+                    printer.Write(ByteSplicer.Combine(e.PrintLine("--------------------------------------------------------"),e.RightAlign()));
     
                     for (var i = 0; i < values.paymentSummary.Length; i++)
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.paymentSummary[i]["key"] + ":         " + values.paymentSummary[i]["value"])));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(values.paymentSummary[i]["key"] + ":         " + values.paymentSummary[i]["value"])));
                     }
                     // The star rule separates payment from bill summary. LeftAlign restores
                     // alignment for the summary lines.
-                    CreateBill.Write(ByteSplicer.Combine(
+                    printer.Write(ByteSplicer.Combine(
                     e.SetStyles(PrintStyle.FontB),
                     e.PrintLine("********************************************************"),
                     e.LeftAlign()
                     ));
                     for (var i = 0; i < values.billSummary.Length; i++)
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.billSummary[i]["key"] + " : " + values.billSummary[i]["value"])));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(values.billSummary[i]["key"] + " : " + values.billSummary[i]["value"])));
                     }
-                    if (values.header["orderNote"] != "") { CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["orderNote"])));}
+                    if (values.header["orderNote"] != "") { printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["orderNote"])));}
     
-                    CreateBill.Write(ByteSplicer.Combine(e.CenterAlign()));
+                    printer.Write(ByteSplicer.Combine(e.CenterAlign()));
     
                     // A QR code is printed only when the flag is "true" and a website is present,
                     // so an empty payload is never encoded.
                     if (values.flags["qrcode"] == "true" && values.header["website"] != "")
                     {   
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintQRCode(values.header["website"],TwoDimensionCodeType.QRCODE_MODEL2,Size2DCode.NORMAL,CorrectionLevel2DCode.PERCENT_7)));
+                        printer.Write(ByteSplicer.Combine(e.PrintQRCode(values.header["website"],TwoDimensionCodeType.QRCODE_MODEL2,Size2DCode.NORMAL,CorrectionLevel2DCode.PERCENT_7)));
                     }
                     // Underline stays on for the website line and is cleared only by
                     // SetStyles(None) in the thank-you or terms blocks. If both are empty, the
                     // barcode and feed lines are sent with underline still set.
-                    CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.Underline)));
+                    printer.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.Underline)));
     
                     if (values.header["website"] != "")
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["website"])));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["website"])));
                     }
                     if (values.settings["thankYouNote"] != "")
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(values.settings["thankYouNote"]),e.PrintLine("")));
+                        printer.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(values.settings["thankYouNote"]),e.PrintLine("")));
                     }
                     if (values.settings["termsCondition"] != "")
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(values.settings["termsCondition"]), e.PrintLine("")));
+                        printer.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(values.settings["termsCondition"]), e.PrintLine("")));
                     }
                     if (values.flags["barcode"] == "true" && values.header["barcode"] != "")
                     {
@@ -192,18 +192,18 @@ namespace MQTT.Printerpos
                         // This branch encodes the barcode as ITF while NETWORK uses CODE39. ITF
                         // accepts only an even number of digits, so other values may be refused or
                         // misprinted by the printer.
-                        CreateBill.Write(ByteSplicer.Combine(e.SetBarcodeHeightInDots(300), e.SetBarWidth(BarWidth.Default), e.SetBarLabelPosition(BarLabelPrintPosition.Below),
+                        printer.Write(ByteSplicer.Combine(e.SetBarcodeHeightInDots(300), e.SetBarWidth(BarWidth.Default), e.SetBarLabelPosition(BarLabelPrintPosition.Below),
                                 e.PrintBarcode(BarcodeType.ITF, values.header["barcode"], BarcodeCode.CODE_B)));
                     }
                     // The four blank lines feed the last printed content past the cutter before
                     // FullCut.
-                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.FullCut()));
+                    printer.Write(ByteSplicer.Combine(e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.FullCut()));
                     // Waits settings["printTaskSec"] milliseconds before disposing, which gives
                     // queued output time to reach the printer. The value must parse as an int, or
                     // Convert throws and the bill goes to the catch. Despite the name it is passed
                     // to Task.Delay as milliseconds.
                     Task.Delay(Convert.ToInt32(values.settings["printTaskSec"])).Wait();
-                    CreateBill.Dispose();
+                    printer.Dispose();
     
                 }
     
@@ -218,7 +218,7 @@ namespace MQTT.Printerpos
     
                     if(values.flags["logo"] == "true")
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.CenterAlign(),
+                        printer.Write(ByteSplicer.Combine(e.CenterAlign(),
                                 e.PrintImage(getLogoImage(imagePath), true, true, 150, 1),
                                 e.SetStyles(PrintStyle.DoubleWidth)
                             ));
@@ -226,29 +226,29 @@ namespace MQTT.Printerpos
                     
                     // Centre and double width are set again whether or not the logo block ran, so
                     // the hotel name prints the same either way.
-                    CreateBill.Write(ByteSplicer.Combine(e.CenterAlign(),
+                    printer.Write(ByteSplicer.Combine(e.CenterAlign(),
                             e.SetStyles(PrintStyle.DoubleWidth)
                         ));
-                    CreateBill.Write(ByteSplicer.Combine(
+                    printer.Write(ByteSplicer.Combine(
                             e.PrintLine(values.header["hotelName"]), e.SetStyles(PrintStyle.None)
                     ));
     
-                    if (values.header["storeId"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["storeId"]))); }
-                    CreateBill.Write(ByteSplicer.Combine(
+                    if (values.header["storeId"] != ""){ printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["storeId"]))); }
+                    printer.Write(ByteSplicer.Combine(
                             e.PrintLine(values.header["address"]),
                             e.PrintLine(values.header["city"]),
                             e.PrintLine(values.header["phone"])
                     ));
-                    CreateBill.Write(ByteSplicer.Combine(
+                    printer.Write(ByteSplicer.Combine(
                             e.PrintLine("")
                     ));
-                    if (values.header["licenceNo"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["licenceNo"]))); }
-                    if (values.header["taxNo"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["taxNo"]))); }
+                    if (values.header["licenceNo"] != ""){ printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["licenceNo"]))); }
+                    if (values.header["taxNo"] != ""){ printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["taxNo"]))); }
     
                     // Here refNumber comes from the header, while SERIAL prints
                     // labels["refNumber"].
-                    if (values.header["refNumber"] != "") { CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.SetStyles(PrintStyle.Bold),e.PrintLine(values.header["refNumber"])));}
-                    CreateBill.Write(ByteSplicer.Combine(
+                    if (values.header["refNumber"] != "") { printer.Write(ByteSplicer.Combine(e.PrintLine(""),e.SetStyles(PrintStyle.Bold),e.PrintLine(values.header["refNumber"])));}
+                    printer.Write(ByteSplicer.Combine(
                             e.PrintLine(""),
                             e.SetStyles(PrintStyle.Bold),
                             e.PrintLine(values.labels["heading"])
@@ -257,7 +257,7 @@ namespace MQTT.Printerpos
                     // later lines are not enlarged.
                     if (values.header["billNo"] != "")
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(""),
                             e.LeftAlign(),
                             e.SetStyles(PrintStyle.Bold | PrintStyle.DoubleWidth),
                             e.PrintLine(values.header["billNo"]),
@@ -265,19 +265,19 @@ namespace MQTT.Printerpos
                         ));
                     }
                     
-                    if (values.header["customerName"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.LeftAlign(),e.SetStyles(PrintStyle.Bold),
+                    if (values.header["customerName"] != ""){ printer.Write(ByteSplicer.Combine(e.PrintLine(""),e.LeftAlign(),e.SetStyles(PrintStyle.Bold),
                         e.PrintLine("Customer: "+values.header["customerName"]))); }
-                    if (values.header["customerPhone"] != ""){ CreateBill.Write(ByteSplicer.Combine(e.LeftAlign(),e.SetStyles(PrintStyle.Bold),
+                    if (values.header["customerPhone"] != ""){ printer.Write(ByteSplicer.Combine(e.LeftAlign(),e.SetStyles(PrintStyle.Bold),
                         e.PrintLine("Phone: "+values.header["customerPhone"]))); }
     
                     if (values.header["dateOfReceipt"] != "")
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.LeftAlign(), e.SetStyles(PrintStyle.Bold),
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(""),e.LeftAlign(), e.SetStyles(PrintStyle.Bold),
                             e.PrintLine("Date of Receipt: "+values.header["dateOfReceipt"])));
                     }
                     if (values.header["dateOfDelivery"] != "")
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.LeftAlign(), e.SetStyles(PrintStyle.Bold),
+                        printer.Write(ByteSplicer.Combine(e.LeftAlign(), e.SetStyles(PrintStyle.Bold),
                             e.PrintLine("Date of Delivery: "+values.header["dateOfDelivery"])));
                     }
                     // The Arabic column heading is drawn as an image because the text commands
@@ -285,12 +285,12 @@ namespace MQTT.Printerpos
                     // Arabic heading under its English column.
                     string columnHeading = "المجموع      السعر   العدد                                   الصنف   رقم";
                     Bitmap textImage = ConvertArabicTextToImage(columnHeading, "Arial", 20, Color.White, Color.Black, 4000, 200);
-                    CreateBill.Write(ByteSplicer.Combine(
+                    printer.Write(ByteSplicer.Combine(
                     e.SetStyles(PrintStyle.FontB),
                     e.PrintLine("----------------------------------------------------------------"),
                     e.SetStyles(PrintStyle.Bold),
                     e.PrintLine("SL  Item                      Qty  Price   Total"),
-                    e.PrintImage(ImageToByte2(textImage),true,true,600,10),
+                    e.PrintImage(ImageToPngBytes(textImage),true,true,600,10),
                     e.SetStyles(PrintStyle.FontB),
                     e.PrintLine("----------------------------------------------------------------")
                     ));
@@ -311,53 +311,53 @@ namespace MQTT.Printerpos
                         // Quantities use a decimal point whatever the machine's culture. A
                         // non-numeric quantity throws and aborts the bill.
                         totalQuantity = totalQuantity + float.Parse(values.lineItems[i]["quantity"], CultureInfo.InvariantCulture);
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(EdgeAlignItemsPrint((i + 1).ToString() + " " + itemName , quantity + "   " + itemAmount + "   " + rate))));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(EdgeAlignItemsPrint((i + 1).ToString() + " " + itemName , quantity + "   " + itemAmount + "   " + rate))));
                         // secItemName is the second-language name and is printed as an image under
                         // the item line.
                         if(values.lineItems[i]["secItemName"] != "")
                         {
                             Bitmap subNameImage = ConvertArabicTextToImage(values.lineItems[i]["secItemName"], "Arial", 20, Color.White, Color.Black, 4000, 180);
-                            CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(subNameImage),true,true,600,10)));
+                            printer.Write(ByteSplicer.Combine(e.PrintImage(ImageToPngBytes(subNameImage),true,true,600,10)));
                             subNameImage.Dispose();
                         }
                         if (values.lineItems[i]["isaddons"].ToString() == "true")
                         {
-                            var resultString = values.lineItems[i]["addons"].Split(new[] { ';' });
+                            var addons = values.lineItems[i]["addons"].Split(new[] { ';' });
                             
-                            foreach(string addon in resultString){
+                            foreach(string addon in addons){
                                 string addonsubname = addon.Split(new[] { ','})[0];
                                 if(addonsubname == ""){break;}
                                 string addonprice = addon.Split(new[] { ','})[1];
                                 string addonrate = addon.Split(new[] { ','})[2];
                                 // Only the addon name is printed in this branch. The price and
                                 // rate are still indexed, so an entry missing them still throws.
-                                CreateBill.Write(ByteSplicer.Combine(e.PrintLine(" " + addonsubname )));
+                                printer.Write(ByteSplicer.Combine(e.PrintLine(" " + addonsubname )));
                             }
                             
                         }
                         if (values.lineItems[i]["itemNote"] != "")
                         {
-                            CreateBill.Write(ByteSplicer.Combine(e.PrintLine("  "+values.lineItems[i]["itemNote"])));
+                            printer.Write(ByteSplicer.Combine(e.PrintLine("  "+values.lineItems[i]["itemNote"])));
                         }
                        
                     }
-                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("----------------------------------------------------------------"),e.LeftAlign()
+                    printer.Write(ByteSplicer.Combine(e.PrintLine("----------------------------------------------------------------"),e.LeftAlign()
                     ,e.SetStyles(PrintStyle.None),
                     e.PrintLine("Total items:                    "+totalQuantity.ToString())
                     ));
     
                     // This rule is 48 dashes in the current font, while the 64-dash rules are in
                     // FontB. Both are meant to span the paper width.
-                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("------------------------------------------------"),
+                    printer.Write(ByteSplicer.Combine(e.PrintLine("------------------------------------------------"),
                     e.RightAlign(),
                     e.SetStyles(PrintStyle.None)
                     ));
     
                     for (var i = 0; i < values.paymentSummary.Length; i++)
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.paymentSummary[i]["key"] + ":         " + values.paymentSummary[i]["value"])));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(values.paymentSummary[i]["key"] + ":         " + values.paymentSummary[i]["value"])));
                     }
-                    CreateBill.Write(ByteSplicer.Combine(
+                    printer.Write(ByteSplicer.Combine(
                     e.SetStyles(PrintStyle.FontB),
                     e.PrintLine("****************************************************************"),
                     e.LeftAlign(),
@@ -365,37 +365,37 @@ namespace MQTT.Printerpos
                     ));
                     for (var i = 0; i < values.billSummary.Length; i++)
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.billSummary[i]["key"] + " : " + values.billSummary[i]["value"])));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine(values.billSummary[i]["key"] + " : " + values.billSummary[i]["value"])));
                     }
-                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("")));
-                    if (values.header["orderNote"] != "") { CreateBill.Write(ByteSplicer.Combine(e.PrintLine(values.header["orderNote"])));}
+                    printer.Write(ByteSplicer.Combine(e.PrintLine("")));
+                    if (values.header["orderNote"] != "") { printer.Write(ByteSplicer.Combine(e.PrintLine(values.header["orderNote"])));}
     
-                    CreateBill.Write(ByteSplicer.Combine(e.CenterAlign()));
+                    printer.Write(ByteSplicer.Combine(e.CenterAlign()));
     
                     if (values.flags["qrcode"] == "true" && values.header["website"] != "")
                     {   
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintQRCode(values.header["website"],TwoDimensionCodeType.QRCODE_MODEL2,Size2DCode.NORMAL,CorrectionLevel2DCode.PERCENT_7),
+                        printer.Write(ByteSplicer.Combine(e.PrintQRCode(values.header["website"],TwoDimensionCodeType.QRCODE_MODEL2,Size2DCode.NORMAL,CorrectionLevel2DCode.PERCENT_7),
                         e.PrintLine(""),e.PrintLine(values.header["website"])));
                     }
                     
                     
                     // Underline is set here and cleared only if a thank-you note or terms text
                     // follows. Otherwise it stays active for the later lines.
-                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.SetStyles(PrintStyle.Underline)));
+                    printer.Write(ByteSplicer.Combine(e.PrintLine(""),e.SetStyles(PrintStyle.Underline)));
                     if (values.settings["thankYouNote"] != "")
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(values.settings["thankYouNote"]),e.PrintLine("")));
+                        printer.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(values.settings["thankYouNote"]),e.PrintLine("")));
                     }
                     if (values.flags["barcode"] == "true" && values.header["barcode"] != "")
                     {
                         
                         // CODE39 is used here, unlike the ITF symbology in SERIAL.
-                        CreateBill.Write(ByteSplicer.Combine(e.SetBarcodeHeightInDots(300), e.SetBarWidth(BarWidth.Default), e.SetBarLabelPosition(BarLabelPrintPosition.Below),
+                        printer.Write(ByteSplicer.Combine(e.SetBarcodeHeightInDots(300), e.SetBarWidth(BarWidth.Default), e.SetBarLabelPosition(BarLabelPrintPosition.Below),
                                 e.PrintBarcode(BarcodeType.CODE39, values.header["barcode"], BarcodeCode.CODE_B)));
                     }
                     if (values.settings["termsCondition"] != "")
                     {
-                        CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(""),e.PrintLine(values.settings["termsCondition"]), e.PrintLine("")));
+                        printer.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None), e.PrintLine(""),e.PrintLine(values.settings["termsCondition"]), e.PrintLine("")));
                     }
                     
                     
@@ -404,10 +404,10 @@ namespace MQTT.Printerpos
                     // The "Terms and Conditions" title prints only when both English and Arabic
                     // lists are non-empty. If only one exists, its items print without the title.
                     if(termesConditionsEnArrayLen > 0 && termesConditionsArArrayLen > 0){
-                        CreateBill.Write(ByteSplicer.Combine(e.CenterAlign(),e.SetStyles(PrintStyle.DoubleWidth)));
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine("Terms and Conditions")));
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintLine("")));
-                        CreateBill.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None)));
+                        printer.Write(ByteSplicer.Combine(e.CenterAlign(),e.SetStyles(PrintStyle.DoubleWidth)));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine("Terms and Conditions")));
+                        printer.Write(ByteSplicer.Combine(e.PrintLine("")));
+                        printer.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.None)));
                     }
                     
                     for (int termesConditionsEnIndex = 0; termesConditionsEnIndex < termesConditionsEnArrayLen; termesConditionsEnIndex++)
@@ -418,18 +418,18 @@ namespace MQTT.Printerpos
                         // wrapped on its own.
                         string[] termesConditionsEnValueArray = termesConditionsEnValues.Split(new[] { '#'});
                         Bitmap termesConditionsEnHeadingImage = ConvertArabicTextToImage(termesConditionsEnTitle, "Arial", 20, Color.White, Color.Black, 4000, 200);
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsEnHeadingImage),true,true,600,10)));
+                        printer.Write(ByteSplicer.Combine(e.PrintImage(ImageToPngBytes(termesConditionsEnHeadingImage),true,true,600,10)));
                         termesConditionsEnHeadingImage.Dispose();
                         // The English text is wrapped every 58 characters, with no regard for word
                         // boundaries. For example a 130-character paragraph becomes lines of 58,
                         // 58 and 14 characters, and words can be split between lines.
                         int chunkSize = 58;
-                        foreach(string iString in termesConditionsEnValueArray)
+                        foreach(string paragraph in termesConditionsEnValueArray)
                         {   
                             // Grouping by index / chunkSize slices the string into consecutive
                             // fixed-length pieces. An empty paragraph yields no lines and prints
                             // nothing.
-                            IEnumerable<string> lines = iString.Select((c, index) => new { c, index })
+                            IEnumerable<string> lines = paragraph.Select((c, index) => new { c, index })
                                 .GroupBy(x => x.index / chunkSize)
                                 .Select(group => group.Select(elem => elem.c))
                                 .Select(chars => new string(chars.ToArray()));
@@ -439,7 +439,7 @@ namespace MQTT.Printerpos
                                 // routine as the Arabic text.
                                 Bitmap termesConditionsEnImage = ConvertArabicTextToImage(line, "Arial", 15, Color.White, Color.Black, 4000, 200);
         
-                                CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsEnImage),true,true,600,10)));
+                                printer.Write(ByteSplicer.Combine(e.PrintImage(ImageToPngBytes(termesConditionsEnImage),true,true,600,10)));
                                 termesConditionsEnImage.Dispose();
                             }
                         }
@@ -451,14 +451,14 @@ namespace MQTT.Printerpos
                         string termesConditionsArValues = values.termesConditionsAr[termesConditionsArIndex]["values"];
                         string[] termesConditionsArValueArray = termesConditionsArValues.Split(new[] { '#'});
                         Bitmap termesConditionsArHeadingImage = ConvertArabicTextToImage(termesConditionsArTitle, "Arial", 20, Color.White, Color.Black, 4000, 200);
-                        CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsArHeadingImage),true,true,600,10)));
+                        printer.Write(ByteSplicer.Combine(e.PrintImage(ImageToPngBytes(termesConditionsArHeadingImage),true,true,600,10)));
                         termesConditionsArHeadingImage.Dispose();
                         // The Arabic text wraps at 72 characters, wider than the English 58,
                         // because of its narrower glyph width in the image.
                         int chunkSize = 72;
-                        foreach(string iString in termesConditionsArValueArray)
+                        foreach(string paragraph in termesConditionsArValueArray)
                         {   
-                            IEnumerable<string> lines = iString.Select((c, index) => new { c, index })
+                            IEnumerable<string> lines = paragraph.Select((c, index) => new { c, index })
                                 .GroupBy(x => x.index / chunkSize)
                                 .Select(group => group.Select(elem => elem.c))
                                 .Select(chars => new string(chars.ToArray()));
@@ -466,7 +466,7 @@ namespace MQTT.Printerpos
                             {
                                 Bitmap termesConditionsArImage = ConvertArabicTextToImage(line, "Arial", 15, Color.White, Color.Black, 4000, 200);
         
-                                CreateBill.Write(ByteSplicer.Combine(e.PrintImage(ImageToByte2(termesConditionsArImage),true,true,600,10)));
+                                printer.Write(ByteSplicer.Combine(e.PrintImage(ImageToPngBytes(termesConditionsArImage),true,true,600,10)));
                                 termesConditionsArImage.Dispose();
                             }
                         }
@@ -475,13 +475,13 @@ namespace MQTT.Printerpos
                     DateTime curDate = DateTime.Now;
                     // "f" gives the long date and short time in the current culture, so the
                     // wording depends on the machine's regional settings.
-                    CreateBill.Write((ByteSplicer.Combine(e.CenterAlign(),e.PrintLine(" "),e.PrintLine("Printed on : "+curDate.ToString("f")))));
-                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("")));
-                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine("")));
+                    printer.Write((ByteSplicer.Combine(e.CenterAlign(),e.PrintLine(" "),e.PrintLine("Printed on : "+curDate.ToString("f")))));
+                    printer.Write(ByteSplicer.Combine(e.PrintLine("")));
+                    printer.Write(ByteSplicer.Combine(e.PrintLine("")));
                     // The long blank feed before the cut moves the timestamp clear of the cutter.
-                    CreateBill.Write(ByteSplicer.Combine(e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.FullCut()));
+                    printer.Write(ByteSplicer.Combine(e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.PrintLine(""),e.FullCut()));
                     Task.Delay(Convert.ToInt32(values.settings["printTaskSec"])).Wait();
-                    CreateBill.Dispose();
+                    printer.Dispose();
     
                 }
                 if (values.settings["printerType"].ToUpper() == "USB")
@@ -499,33 +499,33 @@ namespace MQTT.Printerpos
                         using (Bitmap bitmap = Base64StringToBitmap(base64Value))
                         using (Bitmap logo = new Bitmap(bitmap, new System.Drawing.Size(3000, 900)))
                         {
-                            CreateBill.Image(logo);
+                            printer.Image(logo);
                         }
-                        CreateBill.Append("\n");
+                        printer.Append("\n");
                     }
-                    CreateBill.AlignCenter();
-                    CreateBill.DoubleWidth3();
-                    CreateBill.Append(values.header["hotelName"]);
-                    CreateBill.NormalWidth();
+                    printer.AlignCenter();
+                    printer.DoubleWidth3();
+                    printer.Append(values.header["hotelName"]);
+                    printer.NormalWidth();
                     // USB prints header fields unconditionally. Empty values are still appended,
                     // unlike the other branches.
-                    CreateBill.Append(values.header["storeId"]);
-                    CreateBill.Append(values.header["address"]);
-                    CreateBill.Append(values.header["city"]);
-                    CreateBill.Append(values.header["licenceNo"]);
-                    CreateBill.Append(values.header["taxNo"]);
-                    CreateBill.Append(values.header["phone"]);
-                    CreateBill.NewLines(2);
+                    printer.Append(values.header["storeId"]);
+                    printer.Append(values.header["address"]);
+                    printer.Append(values.header["city"]);
+                    printer.Append(values.header["licenceNo"]);
+                    printer.Append(values.header["taxNo"]);
+                    printer.Append(values.header["phone"]);
+                    printer.NewLines(2);
     
-                    CreateBill.BoldMode(values.labels["heading"]);
-                    CreateBill.NewLines(2);
+                    printer.BoldMode(values.labels["heading"]);
+                    printer.NewLines(2);
                     if(values.header["refNumber"] != "")
                     {
-                        CreateBill.Append(values.header["refNumber"]);
-                        CreateBill.NewLines(2);
+                        printer.Append(values.header["refNumber"]);
+                        printer.NewLines(2);
                     }
                     
-                    CreateBill.AlignLeft();
+                    printer.AlignLeft();
                     if(values.header["billNo"] != "")
                     {
                         // Arabic field captions print as images above each English field only when
@@ -534,14 +534,14 @@ namespace MQTT.Printerpos
                             String header = "رقم الطلب ";
                             Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
                                 
-                            CreateBill.Image(headerImage);
+                            printer.Image(headerImage);
                             headerImage.Dispose();
                         }
                         
-                        CreateBill.DoubleWidth2();
-                        CreateBill.BoldMode(values.header["billNo"]);
-                        CreateBill.NormalWidth();
-                        CreateBill.NewLines(2);
+                        printer.DoubleWidth2();
+                        printer.BoldMode(values.header["billNo"]);
+                        printer.NormalWidth();
+                        printer.NewLines(2);
                     }
 
                     if(values.header["customerName"] != "")
@@ -550,10 +550,10 @@ namespace MQTT.Printerpos
                             String header = "العميل ";
                             Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
                                 
-                            CreateBill.Image(headerImage);
+                            printer.Image(headerImage);
                             headerImage.Dispose();
                         }
-                        CreateBill.BoldMode("Customer: " + values.header["customerName"]);
+                        printer.BoldMode("Customer: " + values.header["customerName"]);
                     }
                     if(values.header["customerPhone"] != "")
                     {
@@ -561,11 +561,11 @@ namespace MQTT.Printerpos
                             String header = "الجوال ";
                             Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
                                 
-                            CreateBill.Image(headerImage);
+                            printer.Image(headerImage);
                             headerImage.Dispose();
                         }
-                        CreateBill.BoldMode("Phone: " + values.header["customerPhone"]);
-                        CreateBill.NewLines(2);
+                        printer.BoldMode("Phone: " + values.header["customerPhone"]);
+                        printer.NewLines(2);
                     }
                     if(values.header["dateOfReceipt"] != "")
                     {
@@ -573,10 +573,10 @@ namespace MQTT.Printerpos
                             String header = "تاريخ استلام";
                             Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
                                 
-                            CreateBill.Image(headerImage);
+                            printer.Image(headerImage);
                             headerImage.Dispose();
                         }
-                        CreateBill.BoldMode("Date of Receipt: " + values.header["dateOfReceipt"]);
+                        printer.BoldMode("Date of Receipt: " + values.header["dateOfReceipt"]);
                     }
                     if(values.header["dateOfDelivery"] != "")
                     {
@@ -584,23 +584,23 @@ namespace MQTT.Printerpos
                             String header = "تاريخ التسليم";
                             Bitmap headerImage = ConvertArabicTextToImage(header, "Arial", 22, Color.White, Color.Black, 4500, 172);
                                 
-                            CreateBill.Image(headerImage);
+                            printer.Image(headerImage);
                             headerImage.Dispose();
                         }
-                        CreateBill.BoldMode("Date of Delivery: " + values.header["dateOfDelivery"]);
-                        CreateBill.NewLines(2);
+                        printer.BoldMode("Date of Delivery: " + values.header["dateOfDelivery"]);
+                        printer.NewLines(2);
                     }
                     
-                    CreateBill.Separator();
+                    printer.Separator();
                     String columnHeading = "المجموع      السعر   العدد                                   الصنف   رقم";
                     Bitmap textImage = ConvertArabicTextToImage(columnHeading, "Arial", 20, Color.White, Color.Black,4000,170);
-                    CreateBill.Append("SL  Item                     Qty   Price   Total");
-                    CreateBill.Image(textImage);
+                    printer.Append("SL  Item                     Qty   Price   Total");
+                    printer.Image(textImage);
                     textImage.Dispose();
-                    CreateBill.Separator();
+                    printer.Separator();
                     // Condensed mode covers only the item rows. It is switched off after the loop
                     // so the totals print at normal size.
-                    CreateBill.CondensedMode(PrinterModeState.On);
+                    printer.CondensedMode(PrinterModeState.On);
                     float totalQuantity = 0;
                     
                     for (var i = 0; i < values.lineItems.Length; i++)
@@ -612,93 +612,93 @@ namespace MQTT.Printerpos
                         totalQuantity = totalQuantity + float.Parse(values.lineItems[i]["quantity"], CultureInfo.InvariantCulture);
                         // Item fields are concatenated with no edge alignment. Their fixed widths
                         // from processStringLen keep the columns roughly aligned.
-                        CreateBill.Font((i + 1).ToString() + " " + itemName + quantity + "   " + itemAmount + "   " + rate,Fonts.FontB);
+                        printer.Font((i + 1).ToString() + " " + itemName + quantity + "   " + itemAmount + "   " + rate,Fonts.FontB);
                         if(values.lineItems[i]["secItemName"] != "")
                         {
                             Bitmap subNameImage = ConvertArabicTextToImage(values.lineItems[i]["secItemName"], "Arial", 20, Color.White, Color.Black,4000,172);
-                            CreateBill.Image(subNameImage);
+                            printer.Image(subNameImage);
                             subNameImage.Dispose();
                         }
                         if (values.lineItems[i]["isaddons"].ToString() == "true")
                         {
-                            var resultString = values.lineItems[i]["addons"].Split(new[] { ';' });
+                            var addons = values.lineItems[i]["addons"].Split(new[] { ';' });
                             
-                            foreach(string addon in resultString){
+                            foreach(string addon in addons){
                                 string addonsubname = addon.Split(new[] { ','})[0];
                                 if(addonsubname == ""){break;}
                                 string addonprice = addon.Split(new[] { ','})[1];
                                 string addonrate = addon.Split(new[] { ','})[2];
-                                CreateBill.Font(" " + addonsubname ,Fonts.FontB);
+                                printer.Font(" " + addonsubname ,Fonts.FontB);
                             }
                             
                         }
                         if (values.lineItems[i]["itemNote"] != "")
                         {
-                            CreateBill.Font("  "+values.lineItems[i]["itemNote"],Fonts.FontA);
+                            printer.Font("  "+values.lineItems[i]["itemNote"],Fonts.FontA);
                         }
                         
-                        CreateBill.NewLines(2);
+                        printer.NewLines(2);
                     }
-                    CreateBill.CondensedMode(PrinterModeState.Off);
-                    CreateBill.Separator();
-                    CreateBill.DoubleWidth2();
-                    CreateBill.Font("Total items         " + totalQuantity.ToString(),Fonts.FontB);
-                    CreateBill.NormalWidth();
-                    CreateBill.Separator();
-                    CreateBill.AlignRight();
+                    printer.CondensedMode(PrinterModeState.Off);
+                    printer.Separator();
+                    printer.DoubleWidth2();
+                    printer.Font("Total items         " + totalQuantity.ToString(),Fonts.FontB);
+                    printer.NormalWidth();
+                    printer.Separator();
+                    printer.AlignRight();
     
                     for (var i = 0; i < values.paymentSummary.Length; i++)
                     {
-                        CreateBill.Append(values.paymentSummary[i]["key"] + ":         " + values.paymentSummary[i]["value"]);
+                        printer.Append(values.paymentSummary[i]["key"] + ":         " + values.paymentSummary[i]["value"]);
                     }
-                    CreateBill.Separator('*');
-                    CreateBill.AlignLeft();
+                    printer.Separator('*');
+                    printer.AlignLeft();
                     for (var i = 0; i < values.billSummary.Length; i++)
                     {
-                        CreateBill.Append(values.billSummary[i]["key"] + " : " + values.billSummary[i]["value"]);
+                        printer.Append(values.billSummary[i]["key"] + " : " + values.billSummary[i]["value"]);
                     }
                     
                     if (values.header["orderNote"] != "") { 
-                        CreateBill.NewLines(2);
-                        CreateBill.DoubleWidth2();
-                        CreateBill.Font(values.header["orderNote"],Fonts.FontA);
-                        CreateBill.NewLines(2);
-                        CreateBill.NormalWidth();
+                        printer.NewLines(2);
+                        printer.DoubleWidth2();
+                        printer.Font(values.header["orderNote"],Fonts.FontA);
+                        printer.NewLines(2);
+                        printer.NormalWidth();
                     }
                     
     
                     if (values.flags["qrcode"] == "true" && values.header["website"] != "")
                     {   
-                        CreateBill.NewLines(2);
-                        CreateBill.AlignCenter();
-                        CreateBill.QrCode(values.header["website"]);
-                        CreateBill.Append(values.header["website"]);
-                        CreateBill.NewLines(2);
+                        printer.NewLines(2);
+                        printer.AlignCenter();
+                        printer.QrCode(values.header["website"]);
+                        printer.Append(values.header["website"]);
+                        printer.NewLines(2);
                     }
                     
     
                     if (values.settings["termsCondition"] != "")
                     {   
-                        CreateBill.Append(values.settings["termsCondition"]);
-                        CreateBill.NewLines(2);
+                        printer.Append(values.settings["termsCondition"]);
+                        printer.NewLines(2);
                     }
                     if (values.settings["thankYouNote"] != "")
                     {
-                        CreateBill.Append(values.settings["thankYouNote"]);
-                        CreateBill.NewLines(2);
+                        printer.Append(values.settings["thankYouNote"]);
+                        printer.NewLines(2);
                     }
                     if (values.flags["barcode"] == "true" && values.header["barcode"] != "")
                     {
-                        CreateBill.Code39(values.header["barcode"]);
-                        CreateBill.NewLines(2);
+                        printer.Code39(values.header["barcode"]);
+                        printer.NewLines(2);
                     }
 
                     int termesConditionsEnArrayLen = values.termesConditionsEn.Length;
                     int termesConditionsArArrayLen = values.termesConditionsAr.Length;
 
                     if(termesConditionsEnArrayLen > 0 && termesConditionsArArrayLen > 0){
-                        CreateBill.DoubleWidth2();
-                        CreateBill.UnderlineMode("Terms and Conditions");
+                        printer.DoubleWidth2();
+                        printer.UnderlineMode("Terms and Conditions");
                     }
                     
                     for (int termesConditionsEnIndex = 0; termesConditionsEnIndex < termesConditionsEnArrayLen; termesConditionsEnIndex++)
@@ -707,17 +707,17 @@ namespace MQTT.Printerpos
                         string termesConditionsEnValues = values.termesConditionsEn[termesConditionsEnIndex]["values"];
                         string[] termesConditionsEnValueArray = termesConditionsEnValues.Split(new[] { '#'});
 
-                        CreateBill.NewLines(2);
+                        printer.NewLines(2);
 
                         Bitmap termesConditionsEnHeadingImage = ConvertArabicTextToImage(termesConditionsEnTitle, "Arial", 20, Color.White, Color.Black, 4000, 200);
-                        CreateBill.Image(termesConditionsEnHeadingImage);
+                        printer.Image(termesConditionsEnHeadingImage);
                         termesConditionsEnHeadingImage.Dispose();
                         // USB wraps at 63 English and 75 Arabic characters, different from the
                         // NETWORK values, to match this printer's image scaling.
                         int chunkSize = 63;
-                        foreach(string iString in termesConditionsEnValueArray)
+                        foreach(string paragraph in termesConditionsEnValueArray)
                         {   
-                            IEnumerable<string> lines = iString.Select((c, index) => new { c, index })
+                            IEnumerable<string> lines = paragraph.Select((c, index) => new { c, index })
                                 .GroupBy(x => x.index / chunkSize)
                                 .Select(group => group.Select(elem => elem.c))
                                 .Select(chars => new string(chars.ToArray()));
@@ -725,7 +725,7 @@ namespace MQTT.Printerpos
                             {
                                 Bitmap termesConditionsEnImage = ConvertArabicTextToImage(line, "Arial", 15, Color.White, Color.Black, 4000, 170);
         
-                                CreateBill.Image(termesConditionsEnImage);
+                                printer.Image(termesConditionsEnImage);
                                 termesConditionsEnImage.Dispose();
                             }
                         }
@@ -737,16 +737,16 @@ namespace MQTT.Printerpos
                         string termesConditionsArValues = values.termesConditionsAr[termesConditionsArIndex]["values"];
                         string[] termesConditionsArValueArray = termesConditionsArValues.Split(new[] { '#'});
 
-                        CreateBill.NewLines(2);
+                        printer.NewLines(2);
 
                         Bitmap termesConditionsArHeadingImage = ConvertArabicTextToImage(termesConditionsArTitle, "Arial", 22, Color.White, Color.Black, 4000, 200);
-                        CreateBill.Image(termesConditionsArHeadingImage);
+                        printer.Image(termesConditionsArHeadingImage);
                         termesConditionsArHeadingImage.Dispose();
 
                         int chunkSize = 75;
-                        foreach(string iString in termesConditionsArValueArray)
+                        foreach(string paragraph in termesConditionsArValueArray)
                         {   
-                            IEnumerable<string> lines = iString.Select((c, index) => new { c, index })
+                            IEnumerable<string> lines = paragraph.Select((c, index) => new { c, index })
                                 .GroupBy(x => x.index / chunkSize)
                                 .Select(group => group.Select(elem => elem.c))
                                 .Select(chars => new string(chars.ToArray()));
@@ -754,22 +754,22 @@ namespace MQTT.Printerpos
                             {
                                 Bitmap termesConditionsArImage = ConvertArabicTextToImage(line, "Arial", 16, Color.White, Color.Black, 4000, 170);
         
-                                CreateBill.Image(termesConditionsArImage);
+                                printer.Image(termesConditionsArImage);
                                 termesConditionsArImage.Dispose();
                             }
                         }
                     }
 
-                    CreateBill.NewLines(2);
-                    CreateBill.AlignCenter();
+                    printer.NewLines(2);
+                    printer.AlignCenter();
                     DateTime curDate = DateTime.Now;
-                    CreateBill.Append("Printed on : "+curDate.ToString("f"));
-                    CreateBill.AlignCenter();
-                    CreateBill.FullPaperCut();
+                    printer.Append("Printed on : "+curDate.ToString("f"));
+                    printer.AlignCenter();
+                    printer.FullPaperCut();
     
                     // All USB output is buffered and sent to the printer only here. An exception
                     // before this point prints nothing.
-                    CreateBill.PrintDocument();
+                    printer.PrintDocument();
                 }
                 if (!new[] { "SERIAL", "NETWORK", "USB" }.Contains(values.settings["printerType"].ToUpper()))
                 {
@@ -783,10 +783,10 @@ namespace MQTT.Printerpos
             {
                 Logger.LogInformation(ex.Message);
                 // Waits two seconds before disposing after a failure, giving any data already sent
-                // time to flush. CreateBill may still be the initial empty string, which has nothing
+                // time to flush. The printer may still be the initial empty string, which has nothing
                 // to dispose.
                 Task.Delay(2000).Wait();
-                (CreateBill as IDisposable)?.Dispose();
+                (printer as IDisposable)?.Dispose();
                 return ex.Message;
             }
     

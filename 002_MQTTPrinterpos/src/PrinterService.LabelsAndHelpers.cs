@@ -310,7 +310,7 @@ namespace MQTT.Printerpos
             return bmpReturn;
         }
 
-        public static byte[] ImageToByte2(Image img)
+        public static byte[] ImageToPngBytes(Image img)
         {
             using (var stream = new MemoryStream())
             {
