@@ -27,14 +27,8 @@ namespace MQTT.Printerpos
             // The variable is dynamic because checkTypePrinter returns a different printer object
             // for each type. A member that type does not have fails only when it runs.
             dynamic device = "";
-            bool USBFound = true;
             try
             {
-                if (values.settings["printerType"].ToUpper() == "SERIAL")
-                {
-                    USBFound = false;
-                }
-
                 device = checkTypePrinter(device, values);
 
                 if (values.settings["printerType"].ToUpper() == "NETWORK")
@@ -68,7 +62,7 @@ namespace MQTT.Printerpos
                     // width. The next style reset returns to the normal font for the items.
                     device.Write(ByteSplicer.Combine(e.PrintLine(""), e.SetStyles(PrintStyle.Bold), e.PrintLine(EdgeAlignOrder((values.labels["slno"] + " " + values.labels["itemName"]), " " + values.labels["qty"])), e.SetStyles(PrintStyle.FontB), e.PrintLine("----------------------------------------------------------------"), e.SetStyles(PrintStyle.None)));
 
-                    float totinCount = 0;
+                    float totalQuantity = 0;
 
                     for (int i = 0; i < values.lineItems.Length; i++)
                     {
@@ -82,7 +76,7 @@ namespace MQTT.Printerpos
                         // quantities "2" and "1.5" give 3.5. A quantity that is not a number
                         // throws here, and the slip stops partway with the exception message
                         // returned.
-                        totinCount += float.Parse(values.lineItems[i]["quantity"], CultureInfo.InvariantCulture);
+                        totalQuantity += float.Parse(values.lineItems[i]["quantity"], CultureInfo.InvariantCulture);
 
                         device.Write(ByteSplicer.Combine(e.PrintLine(((i + 1).ToString() + " " + itemName + "  " + qty))));
 
@@ -99,8 +93,8 @@ namespace MQTT.Printerpos
                                 // never printed.
                                 String addItemName = item.Split(new Char[] { ',' })[0]; if (addItemName == "") { break; }
                                 String addItemQty = item.Split(new Char[] { ',' })[1];
-                                String adddItemQty = item.Split(new Char[] { ',' })[2];
-                                device.Write(ByteSplicer.Combine(e.PrintLine("    " + addItemName + "-" + addItemQty + " x " + adddItemQty)));
+                                String addItemValue = item.Split(new Char[] { ',' })[2];
+                                device.Write(ByteSplicer.Combine(e.PrintLine("    " + addItemName + "-" + addItemQty + " x " + addItemValue)));
                             }
                         }
                         if (values.lineItems[i]["itemNote"] != "")
@@ -114,15 +108,15 @@ namespace MQTT.Printerpos
                     // LeftAlign comes after the star rule, so the rule itself keeps the alignment
                     // in force before it.
                     device.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.FontB), e.PrintLine("****************************************************************"), e.LeftAlign()));
-                    device.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.Bold), e.PrintLine("Total items : " + totinCount.ToString()), e.SetStyles(PrintStyle.None), e.PrintLine(" ")));
+                    device.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.Bold), e.PrintLine("Total items : " + totalQuantity.ToString()), e.SetStyles(PrintStyle.None), e.PrintLine(" ")));
 
                     if (values.header["orderNote"] != "")
                     { device.Write(ByteSplicer.Combine(e.SetStyles(PrintStyle.DoubleHeight), e.PrintLine(values.header["orderNote"]), e.SetStyles(PrintStyle.None), e.PrintLine(""))); }
 
                     // The print time is the local clock of this machine in its long date and short
                     // time pattern, not a time taken from the order.
-                    DateTime server = DateTime.Now;
-                    device.Write(ByteSplicer.Combine(e.CenterAlign(), e.PrintLine("Printed on : " + server.ToString("f")), e.PrintLine(" ")));
+                    DateTime curDate = DateTime.Now;
+                    device.Write(ByteSplicer.Combine(e.CenterAlign(), e.PrintLine("Printed on : " + curDate.ToString("f")), e.PrintLine(" ")));
 
                     device.Write(ByteSplicer.Combine(e.PrintLine(" "), e.PrintLine(" "), e.PrintLine(" "), e.FullCut()));
                     // The wait of printTaskSec milliseconds comes before Dispose, so the queued
@@ -158,13 +152,13 @@ namespace MQTT.Printerpos
                     {
                         if (values.header["translateHeader"] == "yes")
                         {
-                            string ret = "رقم الطلب ";
+                            string caption = "رقم الطلب ";
                             // Each Arabic label is drawn as a bitmap and printed as an image
                             // because the text is sent as an image rather than as characters. It
                             // appears only when translateHeader is exactly "yes".
-                            Bitmap b = ConvertArabicTextToImage(ret, "Arial", 22, Color.White, Color.Black, 4500, 172);
-                            device.Image(b);
-                            b.Dispose();
+                            Bitmap captionImage = ConvertArabicTextToImage(caption, "Arial", 22, Color.White, Color.Black, 4500, 172);
+                            device.Image(captionImage);
+                            captionImage.Dispose();
                         }
                         device.DoubleWidth2();
                         device.BoldMode(values.header["billNo"]);
@@ -176,10 +170,10 @@ namespace MQTT.Printerpos
                     {
                         if (values.header["translateHeader"] == "yes")
                         {
-                            string ret = "العميل ";
-                            Bitmap b = ConvertArabicTextToImage(ret, "Arial", 22, Color.White, Color.Black, 4500, 172);
-                            device.Image(b);
-                            b.Dispose();
+                            string caption = "العميل ";
+                            Bitmap captionImage = ConvertArabicTextToImage(caption, "Arial", 22, Color.White, Color.Black, 4500, 172);
+                            device.Image(captionImage);
+                            captionImage.Dispose();
                         }
                         device.BoldMode("Customer: " + values.header["customerName"]);
 
@@ -188,10 +182,10 @@ namespace MQTT.Printerpos
                     {
                         if (values.header["translateHeader"] == "yes")
                         {
-                            string ret = "الجوال ";
-                            Bitmap b = ConvertArabicTextToImage(ret, "Arial", 22, Color.White, Color.Black, 4500, 172);
-                            device.Image(b);
-                            b.Dispose();
+                            string caption = "الجوال ";
+                            Bitmap captionImage = ConvertArabicTextToImage(caption, "Arial", 22, Color.White, Color.Black, 4500, 172);
+                            device.Image(captionImage);
+                            captionImage.Dispose();
                         }
                         device.BoldMode("Phone: " + values.header["customerPhone"]);
                         device.NewLines(2);
@@ -200,10 +194,10 @@ namespace MQTT.Printerpos
                     {
                         if (values.header["translateHeader"] == "yes")
                         {
-                            string ret = "تاريخ استلام";
-                            Bitmap b = ConvertArabicTextToImage(ret, "Arial", 22, Color.White, Color.Black, 4500, 172);
-                            device.Image(b);
-                            b.Dispose();
+                            string caption = "تاريخ استلام";
+                            Bitmap captionImage = ConvertArabicTextToImage(caption, "Arial", 22, Color.White, Color.Black, 4500, 172);
+                            device.Image(captionImage);
+                            captionImage.Dispose();
                         }
                         device.BoldMode("Date of Receipt: " + values.header["dateOfReceipt"]);
                     }
@@ -211,10 +205,10 @@ namespace MQTT.Printerpos
                     {
                         if (values.header["translateHeader"] == "yes")
                         {
-                            string ret = "تاريخ التسليم";
-                            Bitmap b = ConvertArabicTextToImage(ret, "Arial", 22, Color.White, Color.Black, 4500, 172);
-                            device.Image(b);
-                            b.Dispose();
+                            string caption = "تاريخ التسليم";
+                            Bitmap captionImage = ConvertArabicTextToImage(caption, "Arial", 22, Color.White, Color.Black, 4500, 172);
+                            device.Image(captionImage);
+                            captionImage.Dispose();
                         }
                         device.BoldMode("Date of Delivery: " + values.header["dateOfDelivery"]);
                         device.NewLines(2);
@@ -227,12 +221,12 @@ namespace MQTT.Printerpos
                     // Condensed mode fits the item rows on the paper and is switched off after the
                     // loop, before the totals are printed.
                     device.CondensedMode(ESC_POS_USB_NET.Enums.PrinterModeState.On);
-                    float quanCount = 0;
+                    float totalQuantity = 0;
                     for (int i = 0; i < values.lineItems.Length; i++)
                     {
                         String itemName = processStringLen(values.lineItems[i]["itemName"], 37, "end");
                         String qty = processStringLen(values.lineItems[i]["quantity"], 5, "begin");
-                        quanCount += float.Parse(values.lineItems[i]["quantity"], CultureInfo.InvariantCulture);
+                        totalQuantity += float.Parse(values.lineItems[i]["quantity"], CultureInfo.InvariantCulture);
                         device.Font((i + 1).ToString() + " " + itemName + "  " + qty, ESC_POS_USB_NET.Enums.Fonts.FontA);
                         if (values.lineItems[i]["isaddons"].ToString() == "true")
                         {
@@ -244,7 +238,7 @@ namespace MQTT.Printerpos
                                 // is printed.
                                 String addItemName = item.Split(new Char[] { ',' })[0]; if (addItemName == "") { break; }
                                 String addItemQty = item.Split(new Char[] { ',' })[1];
-                                String adddItemQty = item.Split(new Char[] { ',' })[2];
+                                String addItemValue = item.Split(new Char[] { ',' })[2];
                                 device.Font("    " + addItemName, ESC_POS_USB_NET.Enums.Fonts.FontB);
                             }
 
@@ -261,7 +255,7 @@ namespace MQTT.Printerpos
                     device.Append(" ");
                     device.Separator('*');
                     device.DoubleWidth2();
-                    device.Font("Total items = " + quanCount.ToString(), ESC_POS_USB_NET.Enums.Fonts.FontB);
+                    device.Font("Total items = " + totalQuantity.ToString(), ESC_POS_USB_NET.Enums.Fonts.FontB);
 
                     device.NormalWidth();
                     if (values.header["orderNote"] != "")
@@ -273,8 +267,8 @@ namespace MQTT.Printerpos
                     }
                     device.NewLines(2);
                     device.AlignCenter();
-                    DateTime server = DateTime.Now;
-                    device.Append("Printed on : " + server.ToString("f"));
+                    DateTime curDate = DateTime.Now;
+                    device.Append("Printed on : " + curDate.ToString("f"));
                     device.AlignCenter();
                     device.FullPaperCut();
                     device.PrintDocument();
@@ -287,14 +281,14 @@ namespace MQTT.Printerpos
                 returnVal = "Success";
                 return returnVal;
             }
-            catch (Exception eX)
+            catch (Exception ex)
             {
                 // Only the message is logged and returned, and the stack trace is dropped. The
                 // caller must tell success from failure by comparing the result with "Success".
-                Logger.LogInformation(eX.Message);
+                Logger.LogInformation(ex.Message);
                 (device as IDisposable)?.Dispose();
 
-                return eX.Message;
+                return ex.Message;
             }
         }
     }
