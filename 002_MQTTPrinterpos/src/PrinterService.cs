@@ -18,23 +18,12 @@ namespace MQTT.Printerpos
         /// </summary>
         public string printTestPrint(dynamic request)
         {
-            string strMessage = "";
             dynamic printer = "";
             try
             {
-                string json = new global::System.Web.Script.Serialization.JavaScriptSerializer().Serialize(request);
-                string jsonsetting = JsonConvert.SerializeObject(request);
-                POS POSdata = new POS();
-                dynamic isNetworPrinter = true;
                 // The request must already be a JSON string, because DeserializeObject takes a
-                // string. The json and jsonsetting values above are never used.
-                POSdata = JsonConvert.DeserializeObject<POS>(request);
-                // Any printerType other than "SERIAL", in any letter case, is treated as a network
-                // printer. A missing key throws before any connection is made.
-                if (POSdata.settings["printerType"].ToUpper() =="SERIAL")
-                {
-                    isNetworPrinter = false;
-                }
+                // string.
+                POS POSdata = JsonConvert.DeserializeObject<POS>(request);
                 printer = checkTypePrinter(printer, POSdata);
 
 
@@ -96,10 +85,7 @@ namespace MQTT.Printerpos
         }
 
         public void print(dynamic request) {
-            string json = new global::System.Web.Script.Serialization.JavaScriptSerializer().Serialize(request);
-            string jsonsetting = JsonConvert.SerializeObject(request);
-            POS POSdata = new POS();
-            POSdata = JsonConvert.DeserializeObject<POS>(request);
+            POS POSdata = JsonConvert.DeserializeObject<POS>(request);
             // A printFor that is missing or unknown falls through to the store slip.
             if (POSdata.settings["printFor"] == "label_print") {
                 PrintLabel(POSdata);
