@@ -53,10 +53,8 @@ namespace MQTT.Printerpos
               return response;
           }
 
-        #region Starting
-
         // Right-align left string, by adding spaces in the middle
-        // Reuturns new, combined, string
+        // Returns new, combined, string
         public string EdgeAlign(string left, string right)
         {
             int screenWidth = 48;
@@ -69,7 +67,7 @@ namespace MQTT.Printerpos
         }
 
         // Right-align left string, by adding spaces in the middle
-        // Reuturns new, combined, string
+        // Returns new, combined, string
         public string EdgeAlignOrder(string left, string right)
         {
             int screenWidth = 42;
@@ -80,7 +78,7 @@ namespace MQTT.Printerpos
         }
 
         // Right-align left string, by adding spaces in the middle
-        // Reuturns new, combined, string
+        // Returns new, combined, string
         public string EdgeAlignItemsPrint(string left, string right)
         {
             int screenWidth = 64;
@@ -91,7 +89,7 @@ namespace MQTT.Printerpos
         }
 
         // Right-align left string, by adding spaces in the middle
-        // Reuturns new, combined, string
+        // Returns new, combined, string
         public string EdgeAlignItems(string left, string right)
         {
             int screenWidth = 56;
@@ -106,13 +104,8 @@ namespace MQTT.Printerpos
         {
             string response = "";
             dynamic printer = "";
-            dynamic prntReady = true;
             try
             {
-                if (values.settings["printerType"].ToUpper() == "SERIAL")
-                {
-                    prntReady = false;
-                }
                 printer = checkTypePrinter(printer, values);
 
                 if (values.settings["printerType"].ToUpper() == "NETWORK")
@@ -121,35 +114,35 @@ namespace MQTT.Printerpos
                     int i = 0, len = values.lineItems.Length;
                     for (i = 0; i < len; i++)
                     {
-                        string nameItem = values.lineItems[i]["label"];
-                        string nameLabl = "";
-                        string nameModf = "-";
-                        if (nameItem.Contains("#"))
+                        string itemLabel = values.lineItems[i]["label"];
+                        string labelName = "";
+                        string labelModifier = "-";
+                        if (itemLabel.Contains("#"))
                         {
                             // Only the first two parts are used, so "Tea#Sugar#Milk" prints "Tea"
                             // with the modifier "Sugar". A label ending in "#" gets an empty
                             // modifier line instead of "-".
-                            string[] lstStr = nameItem.Split('#');
-                            nameLabl = lstStr[0];
-                            nameModf = lstStr[1];
+                            string[] labelParts = itemLabel.Split('#');
+                            labelName = labelParts[0];
+                            labelModifier = labelParts[1];
                             // Modifiers of 39 or 40 characters are kept whole, and only those over
                             // 40 are cut to 38; a 45-character modifier becomes 38 characters.
-                            if (nameModf.Length > 40)
+                            if (labelModifier.Length > 40)
                             {
-                                nameModf = nameModf.Substring(0, 38);
+                                labelModifier = labelModifier.Substring(0, 38);
                             }
                         }
                         else
                         {
-                            nameLabl = nameItem;
-                            nameModf = "-";
+                            labelName = itemLabel;
+                            labelModifier = "-";
                         }
                         // Each item prints as a blank double-width line, a bold double-width name
                         // line and a Font B modifier line, followed by a full cut, so every item
                         // comes out as its own label.
                         printer.Write(ByteSplicer.Combine(emitter.SetStyles(PrintStyle.DoubleWidth), emitter.PrintLine("")));                          
-                        printer.Write(ByteSplicer.Combine(emitter.SetStyles(PrintStyle.Bold | PrintStyle.DoubleWidth), emitter.PrintLine(nameLabl)));
-                        printer.Write(ByteSplicer.Combine(emitter.LeftAlign(), emitter.SetStyles(PrintStyle.FontB | PrintStyle.Bold), emitter.PrintLine(nameModf), emitter.FullCut()));
+                        printer.Write(ByteSplicer.Combine(emitter.SetStyles(PrintStyle.Bold | PrintStyle.DoubleWidth), emitter.PrintLine(labelName)));
+                        printer.Write(ByteSplicer.Combine(emitter.LeftAlign(), emitter.SetStyles(PrintStyle.FontB | PrintStyle.Bold), emitter.PrintLine(labelModifier), emitter.FullCut()));
                     }
                     // The two blank-and-cut blocks after the loop feed and cut paper past the last
                     // label.
@@ -165,28 +158,28 @@ namespace MQTT.Printerpos
                 {
                     for (int i = 0; i < values.lineItems.Length; i++)
                     {
-                        string nameItem = values.lineItems[i]["label"];
-                        string nameLabl = "";
-                        string nameModf = "-";
-                        if (nameItem.Contains("#"))
+                        string itemLabel = values.lineItems[i]["label"];
+                        string labelName = "";
+                        string labelModifier = "-";
+                        if (itemLabel.Contains("#"))
                         {
                             // The label splitting matches the network branch so that both printer
                             // types print the same name and modifier text.
-                            string[] lstStr = nameItem.Split('#');
-                            nameLabl = lstStr[0];
-                            nameModf = lstStr[1];
-                            if (nameModf.Length > 40)
+                            string[] labelParts = itemLabel.Split('#');
+                            labelName = labelParts[0];
+                            labelModifier = labelParts[1];
+                            if (labelModifier.Length > 40)
                             {
-                                nameModf = nameModf.Substring(0, 38);
+                                labelModifier = labelModifier.Substring(0, 38);
                             }
                         }
                         else
                         {
-                            nameLabl = nameItem;
-                            nameModf = "-";
+                            labelName = itemLabel;
+                            labelModifier = "-";
                         }
-                        printer.Append(nameLabl);
-                        printer.Append(nameModf);
+                        printer.Append(labelName);
+                        printer.Append(labelModifier);
                         printer.FullPaperCut();
                     }
                     printer.Append("");
@@ -231,28 +224,28 @@ namespace MQTT.Printerpos
             // The length is measured after trimming, so surrounding spaces never count toward
             // maxLen.
             LabelStr = LabelStr.Trim();
-            int items = LabelStr.Length;
+            int length = LabelStr.Length;
             string newStr = "";
-            if (items > maxLen)
+            if (length > maxLen)
             {
                 // Longer text is cut to exactly maxLen characters.
                 newStr = LabelStr.Substring(0, maxLen);
             }
             else
             {
-                int balLen = maxLen - items;
-                if (balLen > 0)
+                int padLength = maxLen - length;
+                if (padLength > 0)
                 {
-                    string spaceItems = new string(' ', balLen);
+                    string padding = new string(' ', padLength);
                     // Any spaceIn value other than "end" pads on the left. With maxLen 5, "ab"
                     // becomes "ab   " for "end" and "   ab" otherwise.
                     if (spaceIn == "end")
                     {
-                        newStr = LabelStr + spaceItems;
+                        newStr = LabelStr + padding;
                     }
                     else
                     {
-                        newStr = spaceItems + LabelStr;
+                        newStr = padding + LabelStr;
                     }
                 }
                 else
@@ -263,11 +256,11 @@ namespace MQTT.Printerpos
             return newStr;
         }
 
-        public Bitmap ConvertArabicTextToImage(string txt, string fontname, int fontsize, Color bgcolor, Color fcolor, int width, int Height)
+        public Bitmap ConvertArabicTextToImage(string txt, string fontname, int fontsize, Color bgcolor, Color fcolor, int width, int height)
         {
-            Bitmap bmp = new Bitmap(width, Height);
+            Bitmap bmp = new Bitmap(width, height);
             // At 600 dpi the point size is drawn in many more pixels than at screen resolution; a
-            // 10-point font is about 83 pixels tall, so width and Height must allow for that.
+            // 10-point font is about 83 pixels tall, so width and height must allow for that.
             bmp.SetResolution(600, 600);
             using (Graphics graphics = Graphics.FromImage(bmp))
             using (SolidBrush background = new SolidBrush(bgcolor), foreground = new SolidBrush(fcolor))
@@ -279,7 +272,6 @@ namespace MQTT.Printerpos
                 graphics.DrawString(txt, font, foreground, 0, 0);
                 graphics.Flush();
                 font.Dispose();
-                graphics.Dispose();
             }
             return bmp;
         }
@@ -319,7 +311,5 @@ namespace MQTT.Printerpos
                 return stream.ToArray();
             }
         }
-
-        #endregion Starting
     }
 }
