@@ -52,7 +52,7 @@ namespace MQTT.Installer
             {
                 // Every failure, including a missing key or a service refusal, becomes an
                 // InstallException, which fails and rolls back setup.
-                throw new InstallException(ex.Message.ToString());
+                throw new InstallException(ex.Message);
             }
         }
 
@@ -67,30 +67,30 @@ namespace MQTT.Installer
             DirectoryInfo di = new DirectoryInfo(Context.Parameters["path"]);
             // A three-letter pattern like "*.trt" also matches longer extensions such as ".trtx",
             // so the Where keeps only exact ".trt" files.
-            FileInfo[] TXTFiles = di.GetFiles("*.trt").Where(p => p.Extension == ".trt").ToArray();
-            foreach (FileInfo file in TXTFiles)
+            FileInfo[] markerFiles = di.GetFiles("*.trt").Where(p => p.Extension == ".trt").ToArray();
+            foreach (FileInfo file in markerFiles)
             {
                 // File.Delete fails on read-only files, so attributes are reset first.
                 file.Attributes = FileAttributes.Normal;
                 File.Delete(file.FullName);
             }
-            string fulpath = Path.Combine(Context.Parameters["path"], "log");
-            if (System.IO.Directory.Exists(fulpath))
+            string logPath = Path.Combine(Context.Parameters["path"], "log");
+            if (System.IO.Directory.Exists(logPath))
             {
-                System.IO.Directory.Delete(fulpath, true);
+                System.IO.Directory.Delete(logPath, true);
             }
             base.Uninstall(savedState);
         }
         public static response RegisterPrinter(string Key)
         {
-            response users = new response();
+            response registration = new response();
             try
             {
                 string baseUri = Environment.GetEnvironmentVariable("LICENCE_SERVER_URI") ?? "https://www.vendor.example/api/v1/register-new-printer-license";
                 ServicePointManager.Expect100Continue = true;
                 // This is process-wide, so later requests from this process also use TLS 1.2.
                 ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-                var http = (HttpWebRequest)WebRequest.CreateHttp(baseUri);
+                var http = WebRequest.CreateHttp(baseUri);
                 http.ContentType = "application/json; charset=utf-8";
                 http.Method = "POST";
                 using (var stream = new StreamWriter(http.GetRequestStream()))
@@ -98,24 +98,24 @@ namespace MQTT.Installer
                     var data = "{'tenant_id':1,'branch_id':1,'tenant_name':'1','key':'" + Key + "'}";
                     // The JSON is written with single quotes, and every single quote becomes a
                     // double quote here.
-                    stream.Write(data.Replace("'", "\"").ToString());
+                    stream.Write(data.Replace("'", "\""));
                     stream.Flush();
                 }
                 HttpWebResponse response = (HttpWebResponse)http.GetResponse();
                 var serializer = new JavaScriptSerializer();
                 using (var stream = new StreamReader(response.GetResponseStream()))
                 {
-                    users = serializer.Deserialize<response>(stream.ReadToEnd());
+                    registration = serializer.Deserialize<response>(stream.ReadToEnd());
                 }
             }
             catch(Exception ex)
             {
                 // Network and parse errors never escape; they come back as success 0 with the
                 // exception text, so Install reports them.
-                users.success = 0;
-                users.message = ex.Message.ToString();
+                registration.success = 0;
+                registration.message = ex.Message;
             }
-            return users;
+            return registration;
         }
 
         protected override void Dispose(bool disposing)
