@@ -34,17 +34,17 @@ namespace MQTTService
                 appPath = Path.GetDirectoryName(appPath);
 
 
-                DirectoryInfo d = new DirectoryInfo(appPath);
+                DirectoryInfo appFolder = new DirectoryInfo(appPath);
                 // Only the folder holding the executing assembly is searched, not the working
                 // directory.
-                FileInfo[] Files = d.GetFiles("*.trt");
+                FileInfo[] markerFiles = appFolder.GetFiles("*.trt");
 
-                if (Files.Length != 0)
+                if (markerFiles.Length != 0)
                 {
                     // The topic is the licence file name up to its first dot, so "abc.def.trt"
                     // gives "abc". With several .trt files, which one comes first depends on the
                     // order GetFiles returns.
-                    Topic = Files[0].Name.Split('.')[0];
+                    Topic = markerFiles[0].Name.Split('.')[0];
                 }
                 else
                 {
@@ -54,7 +54,7 @@ namespace MQTTService
 
                 // A fresh Guid client id plus a clean session means nothing queued for an earlier
                 // connection is delivered after a restart.
-                var messageBuilder = new MqttClientOptionsBuilder()
+                var optionsBuilder = new MqttClientOptionsBuilder()
                     .WithClientId(clientId)
                     .WithCredentials(mqttUser, mqttPassword)
                     .WithTcpServer(mqttURI, mqttPort)
@@ -65,8 +65,8 @@ namespace MQTTService
                 // WithTls is applied only when mqttSecure parses as true; the port is taken as
                 // configured either way.
                 var options = mqttSecure
-                           ? messageBuilder.WithTls().Build()
-                           : messageBuilder.Build();
+                           ? optionsBuilder.WithTls().Build()
+                           : optionsBuilder.Build();
 
                 // The managed client retries the connection every five seconds, so a failed or
                 // dropped connection is logged by the handlers below rather than throwing here.
@@ -91,7 +91,7 @@ namespace MQTTService
                 // With at-least-once delivery a message may arrive twice and be printed twice.
                 await client.SubscribeAsync(new MqttTopicFilterBuilder()
                            .WithTopic(Topic)
-                           .WithQualityOfServiceLevel(MQTTnet.Protocol.MqttQualityOfServiceLevel.AtLeastOnce)
+                           .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtLeastOnce)
                            .Build());
 
 
@@ -108,12 +108,11 @@ namespace MQTTService
                         {
                             string payload = Encoding.UTF8.GetString(e.ApplicationMessage.Payload);
 
-                            string str = "Payload recieved";
-                            MQTT.Printerpos.Logger.LogInformation(str);
+                            MQTT.Printerpos.Logger.LogInformation("Payload recieved");
 
                             // A new PrinterService is created for every message.
-                            MQTT.Printerpos.PrinterService mQTT = new MQTT.Printerpos.PrinterService();
-                            mQTT.print(payload);
+                            MQTT.Printerpos.PrinterService printerService = new MQTT.Printerpos.PrinterService();
+                            printerService.print(payload);
 
                             
                         }
